@@ -1,0 +1,79 @@
+using System;
+using System.Collections.Generic;
+using System.Net.Mail;
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Documents;
+
+namespace Victoria
+{
+    public partial class Main
+    {
+        private static System.Timers.Timer oTimer;//Timer para gestionar las ordenes empaquetadas.
+        private int ult_env;//Almacena la ID del ultimo pedido enviado.
+        private List<Empleado> empleados;//Guarda los datos de los empleados disponibles.
+        private Facturacion infoFacturacion;//Contiene los datos del restaurante del negocio.
+
+        /// <summary>
+        /// Constructor
+        /// </summary>
+        public Main()
+        {
+
+            // A second copy exits with code 1 before any list, timer or window is created, so only
+            // the first copy ever processes orders.
+            if (SingleInstance.AlreadyRunning())
+                Environment.Exit(1);
+			
+            
+
+            empleados = new List<Empleado>();
+            infoFacturacion = new Facturacion();
+
+            // The update check runs once at start, before either timer begins; later checks come
+            // only from the update timer.
+            UpdateManager.Instance.checkUpdate();
+
+            // -1 marks that no order has been sent yet.
+            ult_env = -1;
+            initializeTimer();
+            initializeTimerUpdates();
+
+            MainWindow m = new MainWindow();
+
+        }
+
+        /// <summary>
+        /// Inicializa el timer que se encarga de dar proceso a los pedidos descargados del servidor.
+        /// </summary>
+        private void initializeTimer()
+        {
+            oTimer = new System.Timers.Timer();
+            // 10000 ms is 10 seconds. Elapsed fires on a thread-pool thread and can overlap itself
+            // if timerTicks runs longer than that.
+            oTimer.Interval = 10000;
+            oTimer.Elapsed += new System.Timers.ElapsedEventHandler(timerTicks);
+            oTimer.AutoReset = true;
+            oTimer.Enabled = true;
+        }
+
+        private void initializeTimerUpdates()
+        {
+            Random rndInterval = new Random(DateTime.Now.Millisecond);
+            // Next's upper bound is exclusive, so the interval is 900000 to 1199999 ms, about 15
+            // to 20 minutes.
+            int Interval = rndInterval.Next(900000, 1200000);
+            // From here on oTimer holds the update timer, not the order timer.
+            oTimer = new System.Timers.Timer();
+            oTimer.Interval = Interval;
+            oTimer.Elapsed += new System.Timers.ElapsedEventHandler(timerUpdatesTicks);
+            oTimer.AutoReset = true;
+            oTimer.Enabled = true;
+        }
+
+        private void timerUpdatesTicks(System.Object source, System.Timers.ElapsedEventArgs e)
+        {
+            UpdateManager.Instance.checkUpdate();
+        }
+    }
+}

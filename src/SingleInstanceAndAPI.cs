@@ -1,0 +1,81 @@
+using System;
+using System.Diagnostics;
+using System.Net.Mail;
+using System.Runtime.InteropServices;
+using System.Windows;
+
+namespace Victoria
+{
+    #region SingleInstance C#
+    /// <summary>
+    /// SingleInstance has AlreadyRunning(), which indicates if there is a process of
+    /// the same name already running and, if so, brings that process
+    /// to the foreground.
+    /// </summary>
+    public sealed class SingleInstance
+    {
+
+        /// <summary>
+        /// Indicates if for the given process, another instance is
+        /// already running
+        /// </summary>
+        /// <returns>
+        /// True or False indicating if the current process is already running
+        /// </returns>
+        public static bool AlreadyRunning()
+        {
+            // Despite its name, this is true when another process with the same name was found,
+            // not when a new instance was created.
+            bool createdNew = false;
+
+            try
+            {
+                Process currentProcess = Process.GetCurrentProcess();
+                // Matching is by process name only, so any other program with the same executable
+                // name counts as a running copy.
+                var processes = Process.GetProcesses();
+                foreach (Process process in processes)
+                {
+                    if (process.Id == currentProcess.Id)
+                        continue;
+                    if (process.ProcessName.Equals(currentProcess.ProcessName))
+                    {
+                        createdNew = true;
+                        IntPtr hWnd = process.MainWindowHandle;
+                        // 9 is the restore command for ShowWindow; a minimized window is restored
+                        // before being brought forward.
+                        if (User32API.IsIconic(hWnd))
+                            User32API.ShowWindow(hWnd, 9);
+                        User32API.SetForegroundWindow(hWnd);
+                        // Only the first matching process is brought forward.
+                        break;
+                    }
+                }
+
+            }
+            catch
+            {
+                // An error has occured
+            }
+            return createdNew;
+        }
+    }
+    #endregion
+
+    #region API
+    /// <summary>
+    /// Win32 user32 calls used to restore and focus the other instance's main window.
+    /// </summary>
+    public class User32API
+    {
+        [DllImport("user32.dll")]
+        extern public static int SetForegroundWindow(IntPtr hWnd);
+
+        [DllImport("user32.dll")]
+        extern public static bool IsIconic(IntPtr hWnd);
+
+        [DllImport("User32.dll")]
+        extern public static bool ShowWindow(IntPtr handle, int nCmdShow);
+    }
+    #endregion
+}
