@@ -1,6 +1,4 @@
 using AutoUpdaterDotNET;
-using Hardcodet.Wpf.TaskbarNotification;
-using Hardcodet.Wpf.TaskbarNotification.Interop;
 using MySql.Data.MySqlClient;
 using Oracle.ManagedDataAccess.Client;
 using System;

@@ -4,7 +4,6 @@ using System.Windows.Controls;
 using System.Data.SqlClient;
 using Oracle.ManagedDataAccess.Client;
 using MySql.Data.MySqlClient;
-using Hardcodet.Wpf.TaskbarNotification;
 using AutoUpdaterDotNET;
 using System.Timers;
 using System.Security.Principal;

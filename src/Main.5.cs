@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Data.SqlClient;
-using Hardcodet.Wpf.TaskbarNotification;
 
 using Victoria;
 using System.Windows;

@@ -57,6 +57,26 @@ namespace Victoria
             oTimer.Enabled = true;
         }
 
+        /// <summary>
+        /// Cada 10 segundos comprueba si es una de las horas evento. Envía el estudio una sola vez
+        /// por evento, mientras ult_env siga a -1; fuera de esos minutos lo vuelve a poner a -1.
+        /// </summary>
+        private void timerTicks(System.Object source, System.Timers.ElapsedEventArgs e)
+        {
+            DateTime ahora = DateTime.Now;
+            if (Config.Instance.getHorasEvento().Contains(new HoraEvento(ahora.Hour, ahora.Minute)))
+            {
+                if (ult_env == -1)
+                {
+                    enviaDatos();
+                }
+            }
+            else
+            {
+                ult_env = -1;
+            }
+        }
+
         private void initializeTimerUpdates()
         {
             Random rndInterval = new Random(DateTime.Now.Millisecond);

@@ -61,21 +61,4 @@ namespace Victoria
         }
     }
     #endregion
-
-    #region API
-    /// <summary>
-    /// Win32 user32 calls used to restore and focus the other instance's main window.
-    /// </summary>
-    public class User32API
-    {
-        [DllImport("user32.dll")]
-        extern public static int SetForegroundWindow(IntPtr hWnd);
-
-        [DllImport("user32.dll")]
-        extern public static bool IsIconic(IntPtr hWnd);
-
-        [DllImport("User32.dll")]
-        extern public static bool ShowWindow(IntPtr handle, int nCmdShow);
-    }
-    #endregion
 }
