@@ -1,5 +1,7 @@
+using System.Globalization;
 using System.Reflection;
 using System.Runtime.CompilerServices;
+using MimeKit;
 using Victoria;
 using Xunit;
 
@@ -10,18 +12,22 @@ namespace Victoria.Tests
     /// <summary>
     /// Config is a singleton that reads config.txt beside the program once, so the file is
     /// written before any test touches it: the pharmacy, the Farmanager login of stubs/start and
-    /// the update flag at 1.
+    /// the update flag at 1. The mails arrive in the Maildir of stubs/start.
     /// </summary>
     public static class Entorno
     {
-        public const string ConfigBase = "127.0.0.1\nF20250101\n13:00,19:30\n2\nvictoria\nvictoria\n1\n";
+        public const string Farmacia = "F20250101";
+        public const string ConfigBase = "127.0.0.1\n" + Farmacia + "\n13:00,19:30\n2\nvictoria\nvictoria\n1\n";
 
         public static string ConfigPath => Path.Combine(AppContext.BaseDirectory, "config.txt");
         public static string ErrorLog => Path.Combine(Environment.CurrentDirectory, "errorLog.txt");
+        private static string Buzon => Path.Combine(Environment.GetEnvironmentVariable("VICTORIA_STUBS") ?? "/var/tmp/victoria-stubs", "Maildir", "new");
 
         [ModuleInitializer]
         public static void Preparar()
         {
+            CultureInfo.DefaultThreadCurrentCulture = CultureInfo.InvariantCulture;
+            CultureInfo.CurrentCulture = CultureInfo.InvariantCulture;
             File.WriteAllText(ConfigPath, ConfigBase);
             _ = Config.Instance;
         }
@@ -31,9 +37,61 @@ namespace Victoria.Tests
             return objeto.GetType().GetMethod(metodo, BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public).Invoke(objeto, args);
         }
 
-        public static T Campo<T>(object objeto, string campo)
+        public static void Asignar(object objeto, string campo, object valor)
         {
-            return (T)objeto.GetType().GetField(campo, BindingFlags.Instance | BindingFlags.NonPublic).GetValue(objeto);
+            objeto.GetType().GetField(campo, BindingFlags.Instance | BindingFlags.NonPublic).SetValue(objeto, valor);
+        }
+
+        public static object Leer(object objeto, string campo)
+        {
+            return objeto.GetType().GetField(campo, BindingFlags.Instance | BindingFlags.NonPublic).GetValue(objeto);
+        }
+
+        /// <summary>
+        /// A Main as its constructor leaves it, without the single-instance check, the timers and
+        /// the WPF window.
+        /// </summary>
+        public static Main NuevoMain()
+        {
+            Main main = (Main)RuntimeHelpers.GetUninitializedObject(typeof(Main));
+            Asignar(main, "empleados", new List<Empleado>());
+            Asignar(main, "infoFacturacion", new Facturacion());
+            Asignar(main, "ult_env", -1);
+            return main;
+        }
+
+        /// <summary>
+        /// Calls the report timer's handler twice with the current minute and the next one as
+        /// event hours, so that both calls fall on an event minute.
+        /// </summary>
+        public static void TicksEnHoraEvento(Main main)
+        {
+            DateTime ahora = DateTime.Now;
+            Config.Instance.setHoraEvento(0, new HoraEvento(ahora.Hour, ahora.Minute));
+            Config.Instance.setHoraEvento(1, new HoraEvento(ahora.AddMinutes(1).Hour, ahora.AddMinutes(1).Minute));
+            try
+            {
+                Llamar(main, "timerTicks", null, null);
+                Llamar(main, "timerTicks", null, null);
+            }
+            finally
+            {
+                Config.Instance.setHoraEvento(0, new HoraEvento(13, 0));
+                Config.Instance.setHoraEvento(1, new HoraEvento(19, 30));
+            }
+        }
+
+        public static void VaciarBuzon()
+        {
+            foreach (string fichero in Directory.GetFiles(Buzon))
+            {
+                File.Delete(fichero);
+            }
+        }
+
+        public static List<MimeMessage> Correos(string asunto)
+        {
+            return Directory.GetFiles(Buzon).Select(f => MimeMessage.Load(f)).Where(m => m.Subject.StartsWith(asunto)).ToList();
         }
     }
 }
