@@ -1,3 +1,4 @@
+using System.Data.Common;
 using System.Globalization;
 using System.Reflection;
 using System.Runtime.CompilerServices;
@@ -12,7 +13,8 @@ namespace Victoria.Tests
     /// <summary>
     /// Config is a singleton that reads config.txt beside the program once, so the file is
     /// written before any test touches it: the pharmacy, the Farmanager login of stubs/start and
-    /// the update flag at 1. The mails arrive in the Maildir of stubs/start.
+    /// the update flag at 1. The mails arrive in the Maildir of stubs/start, and
+    /// the databases that it starts live beside it.
     /// </summary>
     public static class Entorno
     {
@@ -21,7 +23,8 @@ namespace Victoria.Tests
 
         public static string ConfigPath => Path.Combine(AppContext.BaseDirectory, "config.txt");
         public static string ErrorLog => Path.Combine(Environment.CurrentDirectory, "errorLog.txt");
-        private static string Buzon => Path.Combine(Environment.GetEnvironmentVariable("VICTORIA_STUBS") ?? "/var/tmp/victoria-stubs", "Maildir", "new");
+        public static string Stubs => Environment.GetEnvironmentVariable("VICTORIA_STUBS") ?? "/var/tmp/victoria-stubs";
+        private static string Buzon => Path.Combine(Stubs, "Maildir", "new");
 
         [ModuleInitializer]
         public static void Preparar()
@@ -79,6 +82,23 @@ namespace Victoria.Tests
                 Config.Instance.setHoraEvento(0, new HoraEvento(13, 0));
                 Config.Instance.setHoraEvento(1, new HoraEvento(19, 30));
             }
+        }
+
+        /// <summary>
+        /// Runs one statement on a test database, its values as parameters @p0, @p1...
+        /// </summary>
+        public static void Ejecutar(DbConnection cnn, string sql, params object[] valores)
+        {
+            using DbCommand cmd = cnn.CreateCommand();
+            cmd.CommandText = sql;
+            for (int i = 0; i < valores.Length; i++)
+            {
+                DbParameter parametro = cmd.CreateParameter();
+                parametro.ParameterName = "@p" + i;
+                parametro.Value = valores[i];
+                cmd.Parameters.Add(parametro);
+            }
+            cmd.ExecuteNonQuery();
         }
 
         public static void VaciarBuzon()

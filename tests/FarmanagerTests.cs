@@ -10,30 +10,20 @@ namespace Victoria.Tests
     /// </summary>
     public class FarmanagerTests
     {
-        private static void Ejecutar(MySqlConnection cnn, string sql, params object[] valores)
-        {
-            using MySqlCommand cmd = new MySqlCommand(sql, cnn);
-            for (int i = 0; i < valores.Length; i++)
-            {
-                cmd.Parameters.AddWithValue("@p" + i, valores[i]);
-            }
-            cmd.ExecuteNonQuery();
-        }
-
         private static void Articulo(MySqlConnection cnn, int id, string nombre, int dispensacion, decimal pvp, decimal pcm, string codigo, int stock)
         {
-            Ejecutar(cnn, "INSERT INTO ges101 (idarticulo, cnombre, ndispensacion, lcontrolstock, bpvp1, bpcm) VALUES (@p0, @p1, @p2, 1, @p3, @p4)", id, nombre, dispensacion, pvp, pcm);
-            Ejecutar(cnn, "INSERT INTO ges103 (idarticulo, ccodigo, lprincipal) VALUES (@p0, @p1, 1)", id, codigo);
-            Ejecutar(cnn, "INSERT INTO ges106 (idarticulo, ccodigo, istock) VALUES (@p0, @p1, @p2)", id, codigo, stock);
+            Entorno.Ejecutar(cnn, "INSERT INTO ges101 (idarticulo, cnombre, ndispensacion, lcontrolstock, bpvp1, bpcm) VALUES (@p0, @p1, @p2, 1, @p3, @p4)", id, nombre, dispensacion, pvp, pcm);
+            Entorno.Ejecutar(cnn, "INSERT INTO ges103 (idarticulo, ccodigo, lprincipal) VALUES (@p0, @p1, 1)", id, codigo);
+            Entorno.Ejecutar(cnn, "INSERT INTO ges106 (idarticulo, ccodigo, istock) VALUES (@p0, @p1, @p2)", id, codigo, stock);
         }
 
         private static void Venta(MySqlConnection cnn, int operacion, int empleado, DateTime fecha, decimal descuento, params (int articulo, int unidades, decimal pvp, int financiado)[] lineas)
         {
-            Ejecutar(cnn, "INSERT INTO ges301 (idoperacion, tfechahora, idempleado, ntipo, bimporte, bdescuento) VALUES (@p0, @p1, @p2, 1, @p3, @p4)",
+            Entorno.Ejecutar(cnn, "INSERT INTO ges301 (idoperacion, tfechahora, idempleado, ntipo, bimporte, bdescuento) VALUES (@p0, @p1, @p2, 1, @p3, @p4)",
                 operacion, fecha, empleado, lineas.Sum(l => l.unidades * l.pvp), descuento);
             foreach (var l in lineas)
             {
-                Ejecutar(cnn, "INSERT INTO ges302 (idoperacion, idarticulo, iunidades, bpvp, bdtolinea, lfinanciado) VALUES (@p0, @p1, @p2, @p3, 0, @p4)",
+                Entorno.Ejecutar(cnn, "INSERT INTO ges302 (idoperacion, idarticulo, iunidades, bpvp, bdtolinea, lfinanciado) VALUES (@p0, @p1, @p2, @p3, 0, @p4)",
                     operacion, l.articulo, l.unidades, l.pvp, l.financiado);
             }
         }
@@ -44,23 +34,23 @@ namespace Victoria.Tests
             cnn.Open();
             foreach (string tabla in new[] { "ges101", "ges103", "ges106", "gesstockrobot", "empleado", "ges301", "ges302", "ges501", "faltas" })
             {
-                Ejecutar(cnn, "DELETE FROM " + tabla);
+                Entorno.Ejecutar(cnn, "DELETE FROM " + tabla);
             }
 
             DateTime hoy = DateTime.Today.AddHours(9);
             DateTime otroDiaDelMes = hoy.Day > 1 ? hoy.AddDays(-1) : hoy.AddDays(1);
             DateTime mesAnyoAnterior = new DateTime(hoy.Year - 1, hoy.Month, 1, 9, 0, 0);
 
-            Ejecutar(cnn, "INSERT INTO empleado (id, cempleado, cnombre) VALUES (1, 'ANA', 'Ana'), (2, 'LUIS', 'Luis')");
+            Entorno.Ejecutar(cnn, "INSERT INTO empleado (id, cempleado, cnombre) VALUES (1, 'ANA', 'Ana'), (2, 'LUIS', 'Luis')");
             Articulo(cnn, 101, "MORFINA 10MG", 5, 10m, 6m, "8470006543217", 4);
             Articulo(cnn, 102, "FENTANILO 25MCG", 5, 20m, 12m, "8470001234569", 5);
             Articulo(cnn, 103, "IBUPROFENO 600", 0, 3m, 4m, "8470007777770", 10);
             Articulo(cnn, 104, "PARACETAMOL 1G", 0, 2m, 1.9m, "8470008888881", 8);
             Articulo(cnn, 105, "OMEPRAZOL 20MG", 0, 5m, 3m, "8470009999992", -2);
             Articulo(cnn, 106, "SUERO FISIOLOGICO", 0, 0.1m, 0.05m, "8470001000007", 0);
-            Ejecutar(cnn, "INSERT INTO gesstockrobot (idarticulo, ccodigo, istock) VALUES (101, '8470006543217', 6), (102, '8470001234569', 2)");
-            Ejecutar(cnn, "INSERT INTO faltas (idarticulo, dfecha, stock) VALUES (105, @p0, 0)", hoy);
-            Ejecutar(cnn, "INSERT INTO ges501 (idempleado, tfechahora, iincidencia, icantidad) VALUES (2, @p0, 1, -3)", hoy);
+            Entorno.Ejecutar(cnn, "INSERT INTO gesstockrobot (idarticulo, ccodigo, istock) VALUES (101, '8470006543217', 6), (102, '8470001234569', 2)");
+            Entorno.Ejecutar(cnn, "INSERT INTO faltas (idarticulo, dfecha, stock) VALUES (105, @p0, 0)", hoy);
+            Entorno.Ejecutar(cnn, "INSERT INTO ges501 (idempleado, tfechahora, iincidencia, icantidad) VALUES (2, @p0, 1, -3)", hoy);
 
             // Today: Ana sells two tickets, Luis one, and cancels another.
             Venta(cnn, 1, 1, hoy, 0.5m, (101, 1, 10m, 1), (104, 5, 2m, 0));
@@ -74,7 +64,7 @@ namespace Victoria.Tests
             {
                 Venta(cnn, 7, 1, new DateTime(hoy.Year, 1, 2, 9, 0, 0), 0m, (103, 1, 3m, 0));
             }
-            Venta(cnn, 8, 2, new DateTime(hoy.Year - 1, 1, 2, 9, 0, 0), 0m, (102, 1, 20m, 1));
+            Venta(cnn, 8, 2, new DateTime(hoy.Year - 1, 1, 1, 9, 0, 0), 0m, (102, 1, 20m, 1));
         }
 
         [Fact]
