@@ -12,19 +12,19 @@ namespace Victoria.Tests
     {
         private static void Articulo(MySqlConnection cnn, int id, string nombre, int dispensacion, decimal pvp, decimal pcm, string codigo, int stock)
         {
-            Entorno.Ejecutar(cnn, "INSERT INTO ges101 (idarticulo, cnombre, ndispensacion, lcontrolstock, bpvp1, bpcm) VALUES (@p0, @p1, @p2, 1, @p3, @p4)", id, nombre, dispensacion, pvp, pcm);
-            Entorno.Ejecutar(cnn, "INSERT INTO ges103 (idarticulo, ccodigo, lprincipal) VALUES (@p0, @p1, 1)", id, codigo);
+            Entorno.Ejecutar(cnn, "INSERT INTO ges101 (idarticulo, cnombre, ndispensacion, lcontrolstock, bpvp1, bpcm) VALUES (@p0, @p1, @p2, @p3, @p4, @p5)", id, nombre, dispensacion, 1, pvp, pcm);
+            Entorno.Ejecutar(cnn, "INSERT INTO ges103 (idarticulo, ccodigo, lprincipal) VALUES (@p0, @p1, @p2)", id, codigo, 1);
             Entorno.Ejecutar(cnn, "INSERT INTO ges106 (idarticulo, ccodigo, istock) VALUES (@p0, @p1, @p2)", id, codigo, stock);
         }
 
         private static void Venta(MySqlConnection cnn, int operacion, int empleado, DateTime fecha, decimal descuento, params (int articulo, int unidades, decimal pvp, int financiado)[] lineas)
         {
-            Entorno.Ejecutar(cnn, "INSERT INTO ges301 (idoperacion, tfechahora, idempleado, ntipo, bimporte, bdescuento) VALUES (@p0, @p1, @p2, 1, @p3, @p4)",
-                operacion, fecha, empleado, lineas.Sum(l => l.unidades * l.pvp), descuento);
+            Entorno.Ejecutar(cnn, "INSERT INTO ges301 (idoperacion, tfechahora, idempleado, ntipo, bimporte, bdescuento) VALUES (@p0, @p1, @p2, @p3, @p4, @p5)",
+                operacion, fecha, empleado, 1, lineas.Sum(l => l.unidades * l.pvp), descuento);
             foreach (var l in lineas)
             {
-                Entorno.Ejecutar(cnn, "INSERT INTO ges302 (idoperacion, idarticulo, iunidades, bpvp, bdtolinea, lfinanciado) VALUES (@p0, @p1, @p2, @p3, 0, @p4)",
-                    operacion, l.articulo, l.unidades, l.pvp, l.financiado);
+                Entorno.Ejecutar(cnn, "INSERT INTO ges302 (idoperacion, idarticulo, iunidades, bpvp, bdtolinea, lfinanciado) VALUES (@p0, @p1, @p2, @p3, @p4, @p5)",
+                    operacion, l.articulo, l.unidades, l.pvp, 0m, l.financiado);
             }
         }
 
@@ -41,16 +41,16 @@ namespace Victoria.Tests
             DateTime otroDiaDelMes = hoy.Day > 1 ? hoy.AddDays(-1) : hoy.AddDays(1);
             DateTime mesAnyoAnterior = new DateTime(hoy.Year - 1, hoy.Month, 1, 9, 0, 0);
 
-            Entorno.Ejecutar(cnn, "INSERT INTO empleado (id, cempleado, cnombre) VALUES (1, 'ANA', 'Ana'), (2, 'LUIS', 'Luis')");
+            Entorno.Ejecutar(cnn, "INSERT INTO empleado (id, cempleado, cnombre) VALUES (@p0, @p1, @p2), (@p3, @p4, @p5)", 1, "ANA", "Ana", 2, "LUIS", "Luis");
             Articulo(cnn, 101, "MORFINA 10MG", 5, 10m, 6m, "8470006543217", 4);
             Articulo(cnn, 102, "FENTANILO 25MCG", 5, 20m, 12m, "8470001234569", 5);
             Articulo(cnn, 103, "IBUPROFENO 600", 0, 3m, 4m, "8470007777770", 10);
             Articulo(cnn, 104, "PARACETAMOL 1G", 0, 2m, 1.9m, "8470008888881", 8);
             Articulo(cnn, 105, "OMEPRAZOL 20MG", 0, 5m, 3m, "8470009999992", -2);
             Articulo(cnn, 106, "SUERO FISIOLOGICO", 0, 0.1m, 0.05m, "8470001000007", 0);
-            Entorno.Ejecutar(cnn, "INSERT INTO gesstockrobot (idarticulo, ccodigo, istock) VALUES (101, '8470006543217', 6), (102, '8470001234569', 2)");
-            Entorno.Ejecutar(cnn, "INSERT INTO faltas (idarticulo, dfecha, stock) VALUES (105, @p0, 0)", hoy);
-            Entorno.Ejecutar(cnn, "INSERT INTO ges501 (idempleado, tfechahora, iincidencia, icantidad) VALUES (2, @p0, 1, -3)", hoy);
+            Entorno.Ejecutar(cnn, "INSERT INTO gesstockrobot (idarticulo, ccodigo, istock) VALUES (@p0, @p1, @p2), (@p3, @p4, @p5)", 101, "8470006543217", 6, 102, "8470001234569", 2);
+            Entorno.Ejecutar(cnn, "INSERT INTO faltas (idarticulo, dfecha, stock) VALUES (@p0, @p1, @p2)", 105, hoy, 0);
+            Entorno.Ejecutar(cnn, "INSERT INTO ges501 (idempleado, tfechahora, iincidencia, icantidad) VALUES (@p0, @p1, @p2, @p3)", 2, hoy, 1, -3);
 
             // Today: Ana sells two tickets, Luis one, and cancels another.
             Venta(cnn, 1, 1, hoy, 0.5m, (101, 1, 10m, 1), (104, 5, 2m, 0));

@@ -12,8 +12,8 @@ namespace Victoria.Tests
     {
         private static void Articulo(SqliteConnection cnn, int id, string nombre, int estupefaciente, double pvp, double puc, int stock)
         {
-            Entorno.Ejecutar(cnn, "INSERT INTO Articu (IdArticu, Descripcion, Laboratorio, Estupefaciente, StockActual, StockMinimo, Pvp, Puc) VALUES (@p0, @p1, 'LAB', @p2, @p3, 0, @p4, @p5)",
-                id, nombre, estupefaciente, stock, pvp, puc);
+            Entorno.Ejecutar(cnn, "INSERT INTO Articu (IdArticu, Descripcion, Laboratorio, Estupefaciente, StockActual, StockMinimo, Pvp, Puc) VALUES (@p0, @p1, @p2, @p3, @p4, @p5, @p6, @p7)",
+                id, nombre, "LAB", estupefaciente, stock, 0, pvp, puc);
         }
 
         private static void Venta(SqliteConnection cnn, int venta, int vendedor, DateTime fecha, params (int articulo, int cantidad, double pvp, double descuento, string aportacion)[] lineas)
@@ -39,15 +39,15 @@ namespace Victoria.Tests
             DateTime hoy = DateTime.Today.AddHours(9);
             DateTime otroDiaDelMes = hoy.Day > 1 ? hoy.AddDays(-1) : hoy.AddDays(1);
 
-            Entorno.Ejecutar(cnn, "INSERT INTO Vendedor (IDVENDEDOR, NOMBRE) VALUES (1, 'ANA'), (2, 'LUIS')");
+            Entorno.Ejecutar(cnn, "INSERT INTO Vendedor (IDVENDEDOR, NOMBRE) VALUES (@p0, @p1), (@p2, @p3)", 1, "ANA", 2, "LUIS");
             Articulo(cnn, 201, "MORFINA 10MG", 1, 10, 6, 4);
             Articulo(cnn, 202, "FENTANILO 25MCG", 1, 20, 12, 5);
             Articulo(cnn, 203, "IBUPROFENO 600", 0, 3, 4, 10);
             Articulo(cnn, 204, "PARACETAMOL 1G", 0, 2, 1.9, 8);
             Articulo(cnn, 205, "OMEPRAZOL 20MG", 0, 5, 3, -2);
             Articulo(cnn, 206, "SUERO FISIOLOGICO", 0, 1.5, 0.5, 0);
-            Entorno.Ejecutar(cnn, "INSERT INTO ArticuRowa (IdArticu, stock) VALUES (201, 6), (202, 2)");
-            Entorno.Ejecutar(cnn, "INSERT INTO Historico (IdArticu, XVend_IdVendedor, Fecha, Motivo, Variacion) VALUES (201, 2, @p0, 1, -3)", hoy.ToString("yyyy-MM-dd HH:mm:ss"));
+            Entorno.Ejecutar(cnn, "INSERT INTO ArticuRowa (IdArticu, stock) VALUES (@p0, @p1), (@p2, @p3)", 201, 6, 202, 2);
+            Entorno.Ejecutar(cnn, "INSERT INTO Historico (IdArticu, XVend_IdVendedor, Fecha, Motivo, Variacion) VALUES (@p0, @p1, @p2, @p3, @p4)", 201, 2, hoy.ToString("yyyy-MM-dd HH:mm:ss"), 1, -3);
 
             // Today: Ana sells two tickets, one with a line discount, Luis one, and cancels another.
             Venta(cnn, 1, 1, hoy, (201, 1, 10, 0, "SS"), (204, 5, 2, 0.5, ""));
