@@ -99,18 +99,16 @@ static class Sesion
     {
         const int maximo = 4096 - 8;
         byte paquete = 1;
-        for (int inicio = 0; inicio < datos.Length || inicio == 0; inicio += maximo)
+        int inicio = 0;
+        do
         {
             int largo = Math.Min(maximo, datos.Length - inicio);
             bool ultimo = inicio + largo >= datos.Length;
             byte[] cabecera = { Respuesta, (byte)(ultimo ? 1 : 0), (byte)((largo + 8) >> 8), (byte)(largo + 8), 0, 0, paquete++, 0 };
             red.Write(cabecera);
             red.Write(datos, inicio, largo);
-            if (ultimo)
-            {
-                break;
-            }
-        }
+            inicio += largo;
+        } while (inicio < datos.Length);
         red.Flush();
     }
 
