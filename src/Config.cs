@@ -194,7 +194,7 @@ namespace Victoria
                 }
                 else
                 {
-                    System.Windows.Application.Current.Shutdown();
+                    Environment.Exit(1);
                 }
 
                 //Nombre de la farmacia, requerido
@@ -204,7 +204,7 @@ namespace Victoria
                 }
                 else
                 {
-                    System.Windows.Application.Current.Shutdown();
+                    Environment.Exit(1);
                 }
 
                 //Horas evento victoria, si no está lo pongo por defecto 13:00 y 19:00
@@ -314,11 +314,13 @@ namespace Victoria
                     // Updates are enabled unless the registry says otherwise.
                     checkForUpdates = 1;
                 }
+
+                reg.Close();
             }
             else
             {
                 //Si no existe ese registro, cerramos la aplicación
-                System.Windows.Application.Current.Shutdown();
+                Environment.Exit(1);
             }
         }
 

@@ -102,21 +102,24 @@ namespace Victoria
         {
             try
             {
-                SmtpClient SmtpServer = new SmtpClient();
-                MailMessage correo = new MailMessage();
+                using SmtpClient SmtpServer = new SmtpClient();
+                using MailMessage correo = new MailMessage();
+                // getMail_de picks a sender at random on each call, so it is taken once: the login
+                // and the From address are the same account.
+                string remitente = Config.Instance.getMail_de();
                 // Recipients are separated by ";". Empty items are dropped and each address is
                 // trimmed before it is added.
                 string[] targets = Config.Instance.getMail_para().Split(";", StringSplitOptions.RemoveEmptyEntries);
 
                 SmtpServer.UseDefaultCredentials = false;
-                SmtpServer.Credentials = new NetworkCredential(Config.Instance.getMail_de(), Config.Instance.getPass());
+                SmtpServer.Credentials = new NetworkCredential(remitente, Config.Instance.getPass());
                 // Timeout is in milliseconds, so each attempt waits up to 30 seconds.
                 SmtpServer.Timeout = 30000;
                 SmtpServer.Port = port;
                 SmtpServer.EnableSsl = true;
                 SmtpServer.Host = Config.Instance.getServidor();
 
-                correo.From = new MailAddress(Config.Instance.getMail_de());
+                correo.From = new MailAddress(remitente);
                 foreach (string target in targets)
                 {
                     correo.To.Add(target.Trim());

@@ -42,7 +42,8 @@ namespace Victoria {
             // discount give 19. A line counts as prescription when TipoAportacion is non-empty and
             // as over-the-counter when it is empty. Margin is (sales - cost) / sales * 100: sales
             // of 200 at a Puc cost of 150 give 25. NULLIF turns zero sales into NULL, and COALESCE
-            // then reports the margin as 0 instead of failing on a division.
+            // then reports the margin as 0 instead of failing on a division. As in the negatives
+            // query, only sales whose seller has a row in Vendedor are grouped.
             string queryHoyVentaEmpleado = "SELECT ve.IDVENDEDOR as empleadoId,NOMBRE,COALESCE(SUM((lv.PVP * Cantidad) - lv.DescuentoLinea),0) as totalEuros, " +
                                            "COALESCE(SUM(CASE WHEN TipoAportacion <> '' THEN ((lv.PVP * lv.Cantidad) - lv.DescuentoLinea) END),0) as totalEurosReceta, " +
                                            "COALESCE(SUM(CASE WHEN TipoAportacion = '' THEN ((lv.PVP * lv.Cantidad) - lv.DescuentoLinea) END),0) as totalEurosVentaLibre, " +
@@ -53,7 +54,7 @@ namespace Victoria {
                                            "COALESCE(SUM(CASE WHEN lv.Cantidad < 0 THEN lv.PVP * Cantidad * -1 END),0) as totalNegativos, COALESCE(SUM(CASE WHEN v.TotalVenta < 0 THEN 1 END),0) as totalNegativosUds " +
                                            "FROM LineaVenta lv  " +
                                            "LEFT JOIN Venta v ON(v.IdVenta = lv.IdVenta) " +
-                                           "LEFT JOIN Vendedor ve ON(v.XVend_IdVendedor = ve.IDVENDEDOR) " +
+                                           "INNER JOIN Vendedor ve ON(v.XVend_IdVendedor = ve.IDVENDEDOR) " +
                                            "LEFT JOIN Articu a ON (a.IdArticu = lv.Codigo) " +
                                            "WHERE {0} GROUP BY ve.IDVENDEDOR,NOMBRE;";
 

@@ -260,7 +260,7 @@ namespace Victoria
                     }
                     else
                     {
-                        msgWork += "No hay descuadres</estudioRobot>\n";
+                        msgWork += "No hay descuadres\n";
                     }
                     msgWork += "</estudioRobotDetalle2>";
                     msgWork += "</estudioRobot>\n";
@@ -1202,8 +1202,8 @@ namespace Victoria
 
 
                 // Last year's lines per operation are computed here as doubles. With mBOps at zero
-                // the quotient is not an exception, so it can be NaN or Infinity, not 0.
-                if ((Convert.ToDouble(mCU) / Convert.ToDouble(mBOps)) == 0.0)
+                // the quotient would be NaN or Infinity, so that case is "no data" too.
+                if (mBOps == 0 || (Convert.ToDouble(mCU) / Convert.ToDouble(mBOps)) == 0.0)
                 {
                     textHoy = "-";
                 }
@@ -1222,7 +1222,7 @@ namespace Victoria
                     textHoy = string.Format("<iconDown> {0}", ("-" + mPorcentaje.ToString("F")).PadLeft(1 + ((6 - mPorcentaje.ToString("F").Length) * 2) + mPorcentaje.ToString("F").Length));
                 }
 
-                if ((Convert.ToDouble(mEUAnyoAnterior) / Convert.ToDouble(mAOpsAnyoAnterior)) == 0.0)
+                if (mAOpsAnyoAnterior == 0 || (Convert.ToDouble(mEUAnyoAnterior) / Convert.ToDouble(mAOpsAnyoAnterior)) == 0.0)
                 {
                     textHoyMyMonth = "-";
                     textHoyMyMonth = textHoyMyMonth.PadRight(28);

@@ -10,6 +10,7 @@ namespace Victoria
     public partial class Main
     {
         private static System.Timers.Timer oTimer;//Timer para gestionar las ordenes empaquetadas.
+        private static System.Timers.Timer oTimerUpdates;//Timer para comprobar las actualizaciones.
         private int ult_env;//Almacena la ID del ultimo pedido enviado.
         private List<Empleado> empleados;//Guarda los datos de los empleados disponibles.
         private Facturacion infoFacturacion;//Contiene los datos del restaurante del negocio.
@@ -83,12 +84,11 @@ namespace Victoria
             // Next's upper bound is exclusive, so the interval is 900000 to 1199999 ms, about 15
             // to 20 minutes.
             int Interval = rndInterval.Next(900000, 1200000);
-            // From here on oTimer holds the update timer, not the order timer.
-            oTimer = new System.Timers.Timer();
-            oTimer.Interval = Interval;
-            oTimer.Elapsed += new System.Timers.ElapsedEventHandler(timerUpdatesTicks);
-            oTimer.AutoReset = true;
-            oTimer.Enabled = true;
+            oTimerUpdates = new System.Timers.Timer();
+            oTimerUpdates.Interval = Interval;
+            oTimerUpdates.Elapsed += new System.Timers.ElapsedEventHandler(timerUpdatesTicks);
+            oTimerUpdates.AutoReset = true;
+            oTimerUpdates.Enabled = true;
         }
 
         private void timerUpdatesTicks(System.Object source, System.Timers.ElapsedEventArgs e)

@@ -48,8 +48,8 @@ namespace Victoria
 			// Fecha UTC, impuesta por el servidor
 			try
 			{
-				TcpClient client = new TcpClient("time.nist.gov", 13);
-				System.IO.StreamReader reader = new System.IO.StreamReader(client.GetStream());
+				using TcpClient client = new TcpClient("time.nist.gov", 13);
+				using System.IO.StreamReader reader = new System.IO.StreamReader(client.GetStream());
 				string response = reader.ReadToEnd();
 				string utcDateTimeString = response.Substring(7, 17);
 				return DateTime.ParseExact(utcDateTimeString, "yy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture, DateTimeStyles.AssumeUniversal);

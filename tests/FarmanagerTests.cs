@@ -98,5 +98,34 @@ namespace Victoria.Tests
             // The other periods have data too.
             Assert.DoesNotContain("No hay datos", cuerpo);
         }
+
+        /// <summary>
+        /// A robot that matches the pharmacy's stock, a ticket today by an employee with no row in
+        /// empleado and no sales last year: the report is still sent, with its tags paired, the
+        /// known employees' figures and a dash where last year has nothing to compare with.
+        /// </summary>
+        [Fact]
+        public void SinDescuadresNiAnyoAnteriorYConUnEmpleadoDesconocidoEnviaElEstudio()
+        {
+            Preparar();
+            using (MySqlConnection cnn = new MySqlConnection("Server=127.0.0.1;Port=3306;UID=victoria;password=victoria;database=gesql;"))
+            {
+                cnn.Open();
+                Entorno.Ejecutar(cnn, "UPDATE gesstockrobot SET istock = @p0 WHERE idarticulo = @p1", 4, 101);
+                Entorno.Ejecutar(cnn, "DELETE FROM ges302 WHERE idoperacion IN (@p0, @p1)", 6, 8);
+                Entorno.Ejecutar(cnn, "DELETE FROM ges301 WHERE idoperacion IN (@p0, @p1)", 6, 8);
+                Venta(cnn, 9, 9, DateTime.Today.AddHours(9), 1m, (103, 1, 3m, 0));
+            }
+            Entorno.VaciarBuzon();
+
+            Entorno.TicksEnHoraEvento(Entorno.NuevoMain());
+
+            string cuerpo = Assert.Single(Entorno.Correos("ESTUP - ")).TextBody.Replace("\r\n", "\n");
+            Assert.Contains("<estudioRobotDetalle2>\nDescuadres:\n\nNo hay descuadres\n</estudioRobotDetalle2></estudioRobot>\n", cuerpo);
+            Assert.Single(System.Text.RegularExpressions.Regex.Matches(cuerpo, "</estudioRobot>"));
+            Assert.Contains("Empleados\nLUIS : 30.00€\nANA : 23.00€\n\nDescuentos\nANA : 0.50€\nLUIS : 0.00€\n\n", cuerpo);
+            Assert.Contains("Nº de líneas / operación:\n" + "-".PadRight(28) + "       /  -</datosComparativa>", cuerpo);
+            Assert.DoesNotContain("NaN", cuerpo);
+        }
     }
 }

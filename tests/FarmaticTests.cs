@@ -97,5 +97,36 @@ namespace Victoria.Tests
                 Config.Instance.setServidorUser("victoria");
             }
         }
+
+        /// <summary>
+        /// A sale today by a seller with no row in Vendedor: the report is still sent, with the
+        /// known sellers' figures.
+        /// </summary>
+        [Fact]
+        public void ConUnVendedorDesconocidoEnviaElEstudio()
+        {
+            Preparar();
+            using (SqliteConnection cnn = new SqliteConnection("Data Source=" + Path.Combine(Entorno.Stubs, "farmatic.db") + ";Pooling=False"))
+            {
+                cnn.Open();
+                Venta(cnn, 9, 9, DateTime.Today.AddHours(9), (203, 1, 3, 0, ""));
+            }
+            Config.Instance.setSoftware(Software.Farmatic);
+            Config.Instance.setServidorUser("sa");
+            try
+            {
+                Entorno.VaciarBuzon();
+
+                Entorno.TicksEnHoraEvento(Entorno.NuevoMain());
+
+                string cuerpo = Assert.Single(Entorno.Correos("ESTUP - ")).TextBody.Replace("\r\n", "\n");
+                Assert.Contains("Empleados\nLUIS : 30.00€\nANA : 24.00€\n\n", cuerpo);
+            }
+            finally
+            {
+                Config.Instance.setSoftware(Software.Farmanager);
+                Config.Instance.setServidorUser("victoria");
+            }
+        }
     }
 }
