@@ -1,5 +1,6 @@
 -- Stand-in for the Farmanager database (gesql) on Debian's MariaDB: only the tables and columns
--- that the Farmanager queries of src/Robot.cs, src/Stock.cs and src/Main.4.cs read, with no rows.
+-- that the Farmanager queries of src/Robot.cs, src/Stock.cs and src/Main.EmpleadosFarmanager.cs
+-- read, with no rows.
 CREATE TABLE ges101 (
   idarticulo INT PRIMARY KEY,
   cnombre VARCHAR(100) NOT NULL DEFAULT '',

@@ -2,9 +2,10 @@
 // just enough TDS 7.4 for System.Data.SqlClient (PRELOGIN without encryption, LOGIN7 accepted as
 // it comes, SQL batches) and runs every batch on the SQLite database whose file it is given:
 //     dotnet run --project stubs/sqlserver -- /path/farmatic.db
-// The T-SQL of src/Robot.cs, src/Stock.cs and src/Main.3.cs runs with the least translation:
-// DAY(), MONTH() and YEAR() as SQLite functions, CONVERT(VARCHAR(10), x, 105) as strftime
-// dd-mm-yyyy, a quoted whole number as a number, and INFORMATION_SCHEMA.TABLES from sqlite_master.
+// The T-SQL of src/Robot.cs, src/Stock.cs and src/Main.EmpleadosFarmatic.cs runs with the least
+// translation: DAY(), MONTH() and YEAR() as SQLite functions, CONVERT(VARCHAR(10), x, 105) as
+// strftime dd-mm-yyyy, a quoted whole number as a number, and INFORMATION_SCHEMA.TABLES from
+// sqlite_master.
 using System.Globalization;
 using System.Net;
 using System.Net.Sockets;

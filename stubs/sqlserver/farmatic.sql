@@ -1,5 +1,6 @@
 -- Stand-in for the Farmatic database on SQLite, served by stubs/sqlserver: only the tables and
--- columns that the Farmatic queries of src/Robot.cs, src/Stock.cs and src/Main.3.cs read, no rows.
+-- columns that the Farmatic queries of src/Robot.cs, src/Stock.cs and src/Main.EmpleadosFarmatic.cs
+-- read, no rows.
 -- Amounts are REAL so that SQLite divides them as SQL Server does.
 CREATE TABLE Articu (
   IdArticu INTEGER PRIMARY KEY,
