@@ -45,47 +45,47 @@ namespace Victoria
             // These accumulators start at zero on purpose. The prior-year ones stay at zero when
             // their section finds no data, and the comparison block treats zero as "no data" and
             // prints "-".
-            float mARatio = 0;
-            float mASale = 0;
-            float mBRatio = 0;
-            float mBSale = 0;
-            float mCRatio = 0;
-            float mCSale = 0;
-            float mDSale = 0;
-            float mERatio = 0;
-            float mFRatio = 0;
-            float mGRatio = 0;
-            float mGSale = 0;
-            float mASaleAnyo = 0;
-            float mBSaleAnyo = 0;
-            float mARatioAnyo = 0;
-            float mBRatioAnyo = 0;
-            float mCRatioAnyo = 0;
-            float mASaleAnyoAnterior = 0;
-            float mBSaleAnyoAnterior = 0;
-            float mARatioAnyoAnterior = 0;
-            float mBRatioAnyoAnterior = 0;
-            float mCRatioAnyoAnterior = 0;
-            int mAOps = 0;
-            int mBOps = 0;
-            int mAOpsAnyo = 0;
-            int mAOpsAnyoAnterior = 0;
-            int mCU = 0;
-            int mDU = 0;
-            int mEU = 0;
-            int mFU = 0;
-            int mGU = 0;
-            int mHU = 0;
-            int mIU = 0;
-            int mJU = 0;
-            int mDUAnyo = 0;
-            int mEUAnyo = 0;
-            int mFUAnyo = 0;
-            int mGUAnyo = 0;
-            int mDUAnyoAnterior = 0;
-            int mEUAnyoAnterior = 0;
-            int mFUAnyoAnterior = 0;
-            int mGUAnyoAnterior = 0;
+            float margenMedio = 0;
+            float totalEurosVentaLibre = 0;
+            float ticketMedioVentaLibre = 0;
+            float totalDescuentos = 0;
+            float margenMedioVentaLibre = 0;
+            float totalEuros = 0;
+            float totalEurosAnyoAnterior = 0;
+            float margenMedioAnyoAnterior = 0;
+            float ticketMedioVentaLibreAnyoAnterior = 0;
+            float margenMedioVentaLibreAnyoAnterior = 0;
+            float totalEurosReceta = 0;
+            float totalEurosAnual = 0;
+            float totalDescuentosAnual = 0;
+            float margenMedioAnual = 0;
+            float ticketMedioVentaLibreAnual = 0;
+            float margenMedioVentaLibreAnual = 0;
+            float totalEurosAnualAnyoAnterior = 0;
+            float totalDescuentosAnualAnyoAnterior = 0;
+            float margenMedioAnualAnyoAnterior = 0;
+            float ticketMedioVentaLibreAnualAnyoAnterior = 0;
+            float margenMedioVentaLibreAnualAnyoAnterior = 0;
+            int totalOperaciones = 0;
+            int totalOperacionesAnyoAnterior = 0;
+            int totalOperacionesAnual = 0;
+            int totalOperacionesAnualAnyoAnterior = 0;
+            int totalLineasAnyoAnterior = 0;
+            int unidadesVentaLibre = 0;
+            int totalLineas = 0;
+            int totalUnidades = 0;
+            int unidadesReceta = 0;
+            int unidadesRecetaAnyoAnterior = 0;
+            int unidadesVentaLibreAnyoAnterior = 0;
+            int totalUnidadesAnyoAnterior = 0;
+            int unidadesVentaLibreAnual = 0;
+            int totalLineasAnual = 0;
+            int totalUnidadesAnual = 0;
+            int unidadesRecetaAnual = 0;
+            int unidadesVentaLibreAnualAnyoAnterior = 0;
+            int totalLineasAnualAnyoAnterior = 0;
+            int totalUnidadesAnualAnyoAnterior = 0;
+            int unidadesRecetaAnualAnyoAnterior = 0;
             double mPorcentaje = 0.0;
             Robot infoRobot = null;
             Stock infoStock = null;
@@ -517,40 +517,40 @@ namespace Victoria
                 // zero. Otherwise the section shows just its header and the per-employee block.
                 if (empleados.Sum(item => item.totalEuros) > 0)
                 {
-                    mGSale = Convert.ToSingle(empleados.Sum(item => item.totalEurosReceta));
-                    mASale = Convert.ToSingle(empleados.Sum(item => item.totalEurosVentaLibre));
-                    mAOps = Convert.ToInt32(empleados.Sum(item => item.totalOperaciones));
-                    mBSale = Convert.ToSingle(empleados.Sum(item => item.totalDescuentos));
+                    totalEurosReceta = Convert.ToSingle(empleados.Sum(item => item.totalEurosReceta));
+                    totalEurosVentaLibre = Convert.ToSingle(empleados.Sum(item => item.totalEurosVentaLibre));
+                    totalOperaciones = Convert.ToInt32(empleados.Sum(item => item.totalOperaciones));
+                    totalDescuentos = Convert.ToSingle(empleados.Sum(item => item.totalDescuentos));
                     // Total sales are prescription plus over-the-counter euros. The discounts in
-                    // mBSale are reported separately and are not subtracted here.
-                    mCSale = mGSale + mASale;
-                    mGU = Convert.ToInt32(empleados.Sum(item => item.unidadesReceta));
-                    mDU = Convert.ToInt32(empleados.Sum(item => item.unidadesVentaLibre));
-                    mEU = Convert.ToInt32(empleados.Sum(item => item.totalLineas));
-                    mFU = mGU + mDU;
+                    // totalDescuentos are reported separately and are not subtracted here.
+                    totalEuros = totalEurosReceta + totalEurosVentaLibre;
+                    unidadesReceta = Convert.ToInt32(empleados.Sum(item => item.unidadesReceta));
+                    unidadesVentaLibre = Convert.ToInt32(empleados.Sum(item => item.unidadesVentaLibre));
+                    totalLineas = Convert.ToInt32(empleados.Sum(item => item.totalLineas));
+                    totalUnidades = unidadesReceta + unidadesVentaLibre;
                     // Average margins come from infoFacturacion, not from the employees, so they
                     // are not weighted by employee sales in this method.
-                    mARatio = infoFacturacion.margenMedio;
-                    mCRatio = infoFacturacion.margenMedioVentaLibre;
-                    // The over-the-counter euros per operation are stored in mBRatio. The daily
-                    // text prints the same quotient inline as argument {12}.
-                    mBRatio = Convert.ToSingle(mASale / Convert.ToDouble(empleados.Sum(item => item.totalOperaciones)));
+                    margenMedio = infoFacturacion.margenMedio;
+                    margenMedioVentaLibre = infoFacturacion.margenMedioVentaLibre;
+                    // The over-the-counter euros per operation are stored in ticketMedioVentaLibre.
+                    // The daily text prints the same quotient inline as argument {12}.
+                    ticketMedioVentaLibre = Convert.ToSingle(totalEurosVentaLibre / Convert.ToDouble(empleados.Sum(item => item.totalOperaciones)));
 
                     // Placeholder numbers are out of order in the template. {11} (lines per
                     // operation) sits before {6}, so edits must follow the indices, not the
                     // position in the argument list.
                     msgWork += string.Format("- {0}€\n- {1}€ descuentos\n- {2}€ / ticket medio\n- {3}% margen medio\n- {4} unidades\n- {5} operaciones\n- {11} líneas / operación\n- {6}% receta ({7})\n- {8}% libre ({9})\n- {10}% margen venta libre\n- {12}€ venta libre / ticket",
-                         mCSale.ToString("F"),
-                         mBSale.ToString("F"),
-                         (mCSale / mAOps).ToString("F"),
-                         mARatio.ToString("F"),
-                         mFU,
-                         mAOps,
-                         ((Convert.ToDouble(mGU) / Convert.ToDouble(mFU)) * 100.0).ToString("F"), mGU,
-                         ((Convert.ToDouble(mDU) / Convert.ToDouble(mFU)) * 100.0).ToString("F"), mDU,
-                         mCRatio.ToString("F"),
-                         ((Convert.ToDouble(mEU) / Convert.ToDouble(mAOps)).ToString("F")),
-                         ((Convert.ToDouble(mASale) / Convert.ToDouble(mAOps)).ToString("F")));
+                         totalEuros.ToString("F"),
+                         totalDescuentos.ToString("F"),
+                         (totalEuros / totalOperaciones).ToString("F"),
+                         margenMedio.ToString("F"),
+                         totalUnidades,
+                         totalOperaciones,
+                         ((Convert.ToDouble(unidadesReceta) / Convert.ToDouble(totalUnidades)) * 100.0).ToString("F"), unidadesReceta,
+                         ((Convert.ToDouble(unidadesVentaLibre) / Convert.ToDouble(totalUnidades)) * 100.0).ToString("F"), unidadesVentaLibre,
+                         margenMedioVentaLibre.ToString("F"),
+                         ((Convert.ToDouble(totalLineas) / Convert.ToDouble(totalOperaciones)).ToString("F")),
+                         ((Convert.ToDouble(totalEurosVentaLibre) / Convert.ToDouble(totalOperaciones)).ToString("F")));
                 }
 
                 msgWork += "\n";
@@ -614,42 +614,42 @@ namespace Victoria
                 msgWork += "\n</datosFacturacion>";
 
                 msgWork += "<datosFacturacionMes>";
-                // If the month's total is above zero, mCSale, mGU, mDU, mFU, mAOps, mEU, mBSale,
-                // mARatio, mCRatio and mBRatio are overwritten with monthly values. The comparison
-                // block later reads them as the current-month figures. If the month has no sales,
-                // they keep today's values.
+                // If the month's total is above zero, the figures without a period suffix
+                // (totalEuros, totalUnidades, totalOperaciones, margenMedio and the rest) are
+                // overwritten with monthly values. The comparison block later reads them as the
+                // current-month figures. If the month has no sales, they keep today's values.
                 if (empleados.Sum(item => item.totalEurosMes) > 0)
                 {
-                    mCSale = Convert.ToSingle(empleados.Sum(item => item.totalEurosMes));
-                    mGU = Convert.ToInt32(empleados.Sum(item => item.unidadesRecetaMes));
-                    mDU = Convert.ToInt32(empleados.Sum(item => item.unidadesVentaLibreMes));
-                    mFU = mGU + mDU;
-                    mAOps = Convert.ToInt32(empleados.Sum(item => item.totalOperacionesMes));
-                    mEU = Convert.ToInt32(empleados.Sum(item => item.totalLineasMes));
-                    mBSale = Convert.ToSingle(empleados.Sum(item => item.totalDescuentosMes));
-                    mARatio = infoFacturacion.margenMedioMes;
-                    mCRatio = infoFacturacion.margenMedioVentaLibreMes;
+                    totalEuros = Convert.ToSingle(empleados.Sum(item => item.totalEurosMes));
+                    unidadesReceta = Convert.ToInt32(empleados.Sum(item => item.unidadesRecetaMes));
+                    unidadesVentaLibre = Convert.ToInt32(empleados.Sum(item => item.unidadesVentaLibreMes));
+                    totalUnidades = unidadesReceta + unidadesVentaLibre;
+                    totalOperaciones = Convert.ToInt32(empleados.Sum(item => item.totalOperacionesMes));
+                    totalLineas = Convert.ToInt32(empleados.Sum(item => item.totalLineasMes));
+                    totalDescuentos = Convert.ToSingle(empleados.Sum(item => item.totalDescuentosMes));
+                    margenMedio = infoFacturacion.margenMedioMes;
+                    margenMedioVentaLibre = infoFacturacion.margenMedioVentaLibreMes;
                     // Over-the-counter euros per operation for the month. For example, 3,000 €
                     // over 600 operations gives 5.00.
-                    mBRatio = Convert.ToSingle((Convert.ToDouble(empleados.Sum(item => item.totalEurosVentaLibreMes)) / Convert.ToDouble(empleados.Sum(item => item.totalOperacionesMes))));
+                    ticketMedioVentaLibre = Convert.ToSingle((Convert.ToDouble(empleados.Sum(item => item.totalEurosVentaLibreMes)) / Convert.ToDouble(empleados.Sum(item => item.totalOperacionesMes))));
                     // Arguments are listed in index order ({0} to {14}), but the template prints
                     // them in a different order.
                     msgWork += string.Format("<b>{0} {1}</b>\n- {2}€\n- {3}€ descuentos\n- {10}€ / ticket medio\n- {11}% margen medio\n- {4} unidades\n- {9} operaciones\n- {13} líneas / operación\n- {7}% receta ({5})\n- {8}% libre ({6})\n- {12}% margen venta libre\n- {14}€ venta libre / ticket",
                         DateTime.Now.ToString("MMMM", new CultureInfo("es-ES")).Remove(1).ToUpper() + DateTime.Now.ToString("MMMM", new CultureInfo("es-ES")).Substring(1),
                         myear,
-                        mCSale.ToString("F"),
-                        mBSale.ToString("F"),
-                        mFU,
-                        mGU,
-                        mDU,
-                        ((Convert.ToDouble(mGU) / Convert.ToDouble(mFU)) * 100.0).ToString("F"),
-                        ((Convert.ToDouble(mDU) / Convert.ToDouble(mFU)) * 100.0).ToString("F"),
-                        mAOps,
-                        (mCSale / mAOps).ToString("F"),
-                        mARatio.ToString("F"),
-                        mCRatio.ToString("F"),
-                    ((Convert.ToDouble(mEU) / Convert.ToDouble(mAOps)).ToString("F")),
-                         mBRatio.ToString("F"));
+                        totalEuros.ToString("F"),
+                        totalDescuentos.ToString("F"),
+                        totalUnidades,
+                        unidadesReceta,
+                        unidadesVentaLibre,
+                        ((Convert.ToDouble(unidadesReceta) / Convert.ToDouble(totalUnidades)) * 100.0).ToString("F"),
+                        ((Convert.ToDouble(unidadesVentaLibre) / Convert.ToDouble(totalUnidades)) * 100.0).ToString("F"),
+                        totalOperaciones,
+                        (totalEuros / totalOperaciones).ToString("F"),
+                        margenMedio.ToString("F"),
+                        margenMedioVentaLibre.ToString("F"),
+                    ((Convert.ToDouble(totalLineas) / Convert.ToDouble(totalOperaciones)).ToString("F")),
+                         ticketMedioVentaLibre.ToString("F"));
                 }
                 else
                 {
@@ -710,40 +710,40 @@ namespace Victoria
 
                 msgWork += "\n</datosFacturacionMes>";
 
-                // The mD, mH, mI, mJ, mB and mC variables plus mERatio, mFRatio and mGRatio are
-                // assigned only here. When last year's month had no sales they stay zero, and
-                // every month comparison below prints "-".
+                // The *AnyoAnterior variables of last year's month are assigned only here. When
+                // last year's month had no sales they stay zero, and every month comparison below
+                // prints "-".
                 if (empleados.Sum(item => item.totalEurosAnyoAnterior) > 0)
                 {
-                    mDSale = Convert.ToSingle(empleados.Sum(item => item.totalEurosAnyoAnterior));
-                    mHU = Convert.ToInt32(empleados.Sum(item => item.unidadesRecetaAnyoAnterior));
-                    mIU = Convert.ToInt32(empleados.Sum(item => item.unidadesVentaLibreAnyoAnterior));
-                    mJU = mHU + mIU;
-                    mBOps = Convert.ToInt32(empleados.Sum(item => item.totalOperacionesAnyoAnterior));
-                    mCU = Convert.ToInt32(empleados.Sum(item => item.totalLineasAnyoAnterior));
-                    // mBSale is reused again, now for last year's discounts. It is read only for
-                    // printing in this block.
-                    mBSale = Convert.ToSingle(empleados.Sum(item => item.totalDescuentosAnyoAnterior));
-                    mERatio = infoFacturacion.margenMedioAnyoAnterior;
-                    mGRatio = infoFacturacion.margenMedioVentaLibreAnyoAnterior;
-                    mFRatio = Convert.ToSingle((Convert.ToDouble(empleados.Sum(item => item.totalEurosVentaLibreAnyoAnterior)) / Convert.ToDouble(empleados.Sum(item => item.totalOperacionesAnyoAnterior))));
+                    totalEurosAnyoAnterior = Convert.ToSingle(empleados.Sum(item => item.totalEurosAnyoAnterior));
+                    unidadesRecetaAnyoAnterior = Convert.ToInt32(empleados.Sum(item => item.unidadesRecetaAnyoAnterior));
+                    unidadesVentaLibreAnyoAnterior = Convert.ToInt32(empleados.Sum(item => item.unidadesVentaLibreAnyoAnterior));
+                    totalUnidadesAnyoAnterior = unidadesRecetaAnyoAnterior + unidadesVentaLibreAnyoAnterior;
+                    totalOperacionesAnyoAnterior = Convert.ToInt32(empleados.Sum(item => item.totalOperacionesAnyoAnterior));
+                    totalLineasAnyoAnterior = Convert.ToInt32(empleados.Sum(item => item.totalLineasAnyoAnterior));
+                    // totalDescuentos is reused again, now for last year's discounts. It is read only
+                    // for printing in this block.
+                    totalDescuentos = Convert.ToSingle(empleados.Sum(item => item.totalDescuentosAnyoAnterior));
+                    margenMedioAnyoAnterior = infoFacturacion.margenMedioAnyoAnterior;
+                    margenMedioVentaLibreAnyoAnterior = infoFacturacion.margenMedioVentaLibreAnyoAnterior;
+                    ticketMedioVentaLibreAnyoAnterior = Convert.ToSingle((Convert.ToDouble(empleados.Sum(item => item.totalEurosVentaLibreAnyoAnterior)) / Convert.ToDouble(empleados.Sum(item => item.totalOperacionesAnyoAnterior))));
 
                     msgWork += string.Format("<datosFacturacionMesAnterior><b>{0} {1}</b>\n- {2}€\n- {3}€ descuentos\n- {10}€ / ticket medio\n- {11}% margen medio\n- {4} unidades\n- {9} operaciones\n- {13} líneas / operación\n- {7}% receta ({5})\n- {8}% libre ({6})\n- {12}% margen venta libre\n- {14}€ venta libre / ticket",
                         DateTime.Now.ToString("MMMM", new CultureInfo("es-ES")).Remove(1).ToUpper() + DateTime.Now.ToString("MMMM", new CultureInfo("es-ES")).Substring(1),
                         myear - 1,
-                        mDSale.ToString("F"),
-                        mBSale.ToString("F"),
-                        mJU,
-                        mHU,
-                        mIU,
-                        ((Convert.ToDouble(mHU) / Convert.ToDouble(mJU)) * 100.0).ToString("F"),
-                        ((Convert.ToDouble(mIU) / Convert.ToDouble(mJU)) * 100.0).ToString("F"),
-                        mBOps,
-                        (mDSale / mBOps).ToString("F"),
-                        mERatio.ToString("F"),
-                        mGRatio.ToString("F"),
-                    ((Convert.ToDouble(mCU) / Convert.ToDouble(mBOps)).ToString("F")),
-                        mFRatio.ToString("F"));
+                        totalEurosAnyoAnterior.ToString("F"),
+                        totalDescuentos.ToString("F"),
+                        totalUnidadesAnyoAnterior,
+                        unidadesRecetaAnyoAnterior,
+                        unidadesVentaLibreAnyoAnterior,
+                        ((Convert.ToDouble(unidadesRecetaAnyoAnterior) / Convert.ToDouble(totalUnidadesAnyoAnterior)) * 100.0).ToString("F"),
+                        ((Convert.ToDouble(unidadesVentaLibreAnyoAnterior) / Convert.ToDouble(totalUnidadesAnyoAnterior)) * 100.0).ToString("F"),
+                        totalOperacionesAnyoAnterior,
+                        (totalEurosAnyoAnterior / totalOperacionesAnyoAnterior).ToString("F"),
+                        margenMedioAnyoAnterior.ToString("F"),
+                        margenMedioVentaLibreAnyoAnterior.ToString("F"),
+                    ((Convert.ToDouble(totalLineasAnyoAnterior) / Convert.ToDouble(totalOperacionesAnyoAnterior)).ToString("F")),
+                        ticketMedioVentaLibreAnyoAnterior.ToString("F"));
                 }
                 else
                 {
@@ -756,35 +756,35 @@ namespace Victoria
                 msgWork += "\n</datosFacturacionMesAnterior>";
 
                 msgWork += "<datosFacturacionAnual>";
-                // Yearly figures go into their own *Anyo variables, so the monthly values kept for
+                // Yearly figures go into their own *Anual variables, so the monthly values kept for
                 // the comparison are not touched.
                 if (empleados.Sum(item => item.totalEurosAnual) > 0)
                 {
-                    mASaleAnyo = Convert.ToSingle(empleados.Sum(item => item.totalEurosAnual));
-                    mGUAnyo = Convert.ToInt32(empleados.Sum(item => item.unidadesRecetaAnual));
-                    mDUAnyo = Convert.ToInt32(empleados.Sum(item => item.unidadesVentaLibreAnual));
-                    mFUAnyo = mGUAnyo + mDUAnyo;
-                    mAOpsAnyo = Convert.ToInt32(empleados.Sum(item => item.totalOperacionesAnual));
-                    mEUAnyo = Convert.ToInt32(empleados.Sum(item => item.totalLineasAnual));
-                    mBSaleAnyo = Convert.ToSingle(empleados.Sum(item => item.totalDescuentosAnual));
-                    mARatioAnyo = infoFacturacion.margenMedioAnual;
-                    mCRatioAnyo = infoFacturacion.margenMedioVentaLibreAnual;
-                    mBRatioAnyo = Convert.ToSingle((Convert.ToDouble(empleados.Sum(item => item.totalEurosVentaLibreAnual)) / Convert.ToDouble(empleados.Sum(item => item.totalOperacionesAnual))));
+                    totalEurosAnual = Convert.ToSingle(empleados.Sum(item => item.totalEurosAnual));
+                    unidadesRecetaAnual = Convert.ToInt32(empleados.Sum(item => item.unidadesRecetaAnual));
+                    unidadesVentaLibreAnual = Convert.ToInt32(empleados.Sum(item => item.unidadesVentaLibreAnual));
+                    totalUnidadesAnual = unidadesRecetaAnual + unidadesVentaLibreAnual;
+                    totalOperacionesAnual = Convert.ToInt32(empleados.Sum(item => item.totalOperacionesAnual));
+                    totalLineasAnual = Convert.ToInt32(empleados.Sum(item => item.totalLineasAnual));
+                    totalDescuentosAnual = Convert.ToSingle(empleados.Sum(item => item.totalDescuentosAnual));
+                    margenMedioAnual = infoFacturacion.margenMedioAnual;
+                    margenMedioVentaLibreAnual = infoFacturacion.margenMedioVentaLibreAnual;
+                    ticketMedioVentaLibreAnual = Convert.ToSingle((Convert.ToDouble(empleados.Sum(item => item.totalEurosVentaLibreAnual)) / Convert.ToDouble(empleados.Sum(item => item.totalOperacionesAnual))));
                     msgWork += string.Format("\n<b>{0}</b>\n- {1}€\n- {2}€ descuentos\n- {9}€ / ticket medio\n- {10}% margen medio\n- {3} unidades\n- {8} operaciones\n- {12} líneas / operación\n- {6}% receta ({4})\n- {7}% libre ({5})\n- {11}% margen venta libre\n- {13}€ venta libre / ticket",
                         myear,
-                        mASaleAnyo.ToString("F"),
-                        mBSaleAnyo.ToString("F"),
-                        mFUAnyo,
-                        mGUAnyo,
-                        mDUAnyo,
-                        ((Convert.ToDouble(mGUAnyo) / Convert.ToDouble(mFUAnyo)) * 100.0).ToString("F"),
-                        ((Convert.ToDouble(mDUAnyo) / Convert.ToDouble(mFUAnyo)) * 100.0).ToString("F"),
-                        mAOpsAnyo,
-                        (mASaleAnyo / mAOpsAnyo).ToString("F"),
-                        mARatioAnyo.ToString("F"),
-                        mCRatioAnyo.ToString("F"),
-                    ((Convert.ToDouble(mEUAnyo) / Convert.ToDouble(mAOpsAnyo)).ToString("F")),
-                         mBRatioAnyo.ToString("F"));
+                        totalEurosAnual.ToString("F"),
+                        totalDescuentosAnual.ToString("F"),
+                        totalUnidadesAnual,
+                        unidadesRecetaAnual,
+                        unidadesVentaLibreAnual,
+                        ((Convert.ToDouble(unidadesRecetaAnual) / Convert.ToDouble(totalUnidadesAnual)) * 100.0).ToString("F"),
+                        ((Convert.ToDouble(unidadesVentaLibreAnual) / Convert.ToDouble(totalUnidadesAnual)) * 100.0).ToString("F"),
+                        totalOperacionesAnual,
+                        (totalEurosAnual / totalOperacionesAnual).ToString("F"),
+                        margenMedioAnual.ToString("F"),
+                        margenMedioVentaLibreAnual.ToString("F"),
+                    ((Convert.ToDouble(totalLineasAnual) / Convert.ToDouble(totalOperacionesAnual)).ToString("F")),
+                         ticketMedioVentaLibreAnual.ToString("F"));
                 }
                 else
                 {
@@ -794,35 +794,35 @@ namespace Victoria
                 msgWork += "</datosFacturacionAnual>";
 
 
-                // The *AnyoAnterior yearly variables are filled only here. When they stay zero,
-                // the yearly side of each comparison prints "-".
+                // The *AnualAnyoAnterior variables are filled only here. When they stay zero, the
+                // yearly side of each comparison prints "-".
                 if (empleados.Sum(item => item.totalEurosAnualAnyoAnterior) > 0)
                 {
-                    mASaleAnyoAnterior= Convert.ToSingle(empleados.Sum(item => item.totalEurosAnualAnyoAnterior));
-                    mGUAnyoAnterior = Convert.ToInt32(empleados.Sum(item => item.unidadesRecetaAnualAnyoAnterior));
-                    mDUAnyoAnterior = Convert.ToInt32(empleados.Sum(item => item.unidadesVentaLibreAnualAnyoAnterior));
-                    mFUAnyoAnterior = mGUAnyoAnterior + mDUAnyoAnterior;
-                    mAOpsAnyoAnterior = Convert.ToInt32(empleados.Sum(item => item.totalOperacionesAnualAnyoAnterior));
-                    mEUAnyoAnterior = Convert.ToInt32(empleados.Sum(item => item.totalLineasAnualAnyoAnterior));
-                    mBSaleAnyoAnterior = Convert.ToSingle(empleados.Sum(item => item.totalDescuentosAnualAnyoAnterior));
-                    mARatioAnyoAnterior = infoFacturacion.margenMedioAnualAnyoAnterior;
-                    mCRatioAnyoAnterior = infoFacturacion.margenMedioVentaLibreAnualAnyoAnterior;
-                    mBRatioAnyoAnterior = Convert.ToSingle((Convert.ToDouble(empleados.Sum(item => item.totalEurosVentaLibreAnualAnyoAnterior)) / Convert.ToDouble(empleados.Sum(item => item.totalOperacionesAnualAnyoAnterior))));
+                    totalEurosAnualAnyoAnterior= Convert.ToSingle(empleados.Sum(item => item.totalEurosAnualAnyoAnterior));
+                    unidadesRecetaAnualAnyoAnterior = Convert.ToInt32(empleados.Sum(item => item.unidadesRecetaAnualAnyoAnterior));
+                    unidadesVentaLibreAnualAnyoAnterior = Convert.ToInt32(empleados.Sum(item => item.unidadesVentaLibreAnualAnyoAnterior));
+                    totalUnidadesAnualAnyoAnterior = unidadesRecetaAnualAnyoAnterior + unidadesVentaLibreAnualAnyoAnterior;
+                    totalOperacionesAnualAnyoAnterior = Convert.ToInt32(empleados.Sum(item => item.totalOperacionesAnualAnyoAnterior));
+                    totalLineasAnualAnyoAnterior = Convert.ToInt32(empleados.Sum(item => item.totalLineasAnualAnyoAnterior));
+                    totalDescuentosAnualAnyoAnterior = Convert.ToSingle(empleados.Sum(item => item.totalDescuentosAnualAnyoAnterior));
+                    margenMedioAnualAnyoAnterior = infoFacturacion.margenMedioAnualAnyoAnterior;
+                    margenMedioVentaLibreAnualAnyoAnterior = infoFacturacion.margenMedioVentaLibreAnualAnyoAnterior;
+                    ticketMedioVentaLibreAnualAnyoAnterior = Convert.ToSingle((Convert.ToDouble(empleados.Sum(item => item.totalEurosVentaLibreAnualAnyoAnterior)) / Convert.ToDouble(empleados.Sum(item => item.totalOperacionesAnualAnyoAnterior))));
                     msgWork += string.Format("<datosFacturacionAnualAnyoAnterior>\n\n<b>{0}</b>\n- {1}€\n- {2}€ descuentos\n- {9}€ / ticket medio\n- {10}% margen medio\n- {3} unidades\n- {8} operaciones\n- {12} líneas / operación\n- {6}% receta ({4})\n- {7}% libre ({5})\n- {11}% margen venta libre\n- {13}€ venta libre / ticket",
                         myear-1,
-                        mASaleAnyoAnterior.ToString("F"),
-                        mBSaleAnyoAnterior.ToString("F"),
-                        mFUAnyoAnterior,
-                        mGUAnyoAnterior,
-                        mDUAnyoAnterior,
-                        ((Convert.ToDouble(mGUAnyoAnterior) / Convert.ToDouble(mFUAnyoAnterior)) * 100.0).ToString("F"),
-                        ((Convert.ToDouble(mDUAnyoAnterior) / Convert.ToDouble(mFUAnyoAnterior)) * 100.0).ToString("F"),
-                        mAOpsAnyoAnterior,
-                        (mASaleAnyoAnterior / mAOpsAnyoAnterior).ToString("F"),
-                        mARatioAnyoAnterior.ToString("F"),
-                        mCRatioAnyoAnterior.ToString("F"),
-                    ((Convert.ToDouble(mEUAnyoAnterior) / Convert.ToDouble(mAOpsAnyoAnterior)).ToString("F")),
-                         mBRatioAnyoAnterior.ToString("F"));
+                        totalEurosAnualAnyoAnterior.ToString("F"),
+                        totalDescuentosAnualAnyoAnterior.ToString("F"),
+                        totalUnidadesAnualAnyoAnterior,
+                        unidadesRecetaAnualAnyoAnterior,
+                        unidadesVentaLibreAnualAnyoAnterior,
+                        ((Convert.ToDouble(unidadesRecetaAnualAnyoAnterior) / Convert.ToDouble(totalUnidadesAnualAnyoAnterior)) * 100.0).ToString("F"),
+                        ((Convert.ToDouble(unidadesVentaLibreAnualAnyoAnterior) / Convert.ToDouble(totalUnidadesAnualAnyoAnterior)) * 100.0).ToString("F"),
+                        totalOperacionesAnualAnyoAnterior,
+                        (totalEurosAnualAnyoAnterior / totalOperacionesAnualAnyoAnterior).ToString("F"),
+                        margenMedioAnualAnyoAnterior.ToString("F"),
+                        margenMedioVentaLibreAnualAnyoAnterior.ToString("F"),
+                    ((Convert.ToDouble(totalLineasAnualAnyoAnterior) / Convert.ToDouble(totalOperacionesAnualAnyoAnterior)).ToString("F")),
+                         ticketMedioVentaLibreAnualAnyoAnterior.ToString("F"));
                 }
                 else
                 {
@@ -840,15 +840,15 @@ namespace Victoria
                 string textHoy = "";
                 string textHoyMyMonth = "";
 
-                // mCSale now holds the month's total when the month had sales, so this compares
+                // totalEuros now holds the month's total when the month had sales, so this compares
                 // this month with the same month last year.
-                if (mDSale == 0)
+                if (totalEurosAnyoAnterior == 0)
                 {
                     textHoy = "-";
                 }
-                else if (mCSale > mDSale)
+                else if (totalEuros > totalEurosAnyoAnterior)
                 {
-                    mPorcentaje = (Math.Abs(mCSale - mDSale) / Math.Abs(mDSale)) * 100.0f;
+                    mPorcentaje = (Math.Abs(totalEuros - totalEurosAnyoAnterior) / Math.Abs(totalEurosAnyoAnterior)) * 100.0f;
                     mPorcentaje = Utils.Instance.checkPorcentaje(mPorcentaje);
                     // The pad width (6 − n) × 2 + n, where n is the length of the number, adds two
                     // spaces per missing digit to roughly align the columns. For example, "5.00"
@@ -858,29 +858,29 @@ namespace Victoria
                 }
                 else
                 {
-                    mPorcentaje = (Math.Abs(mCSale - mDSale) / Math.Abs(mDSale)) * 100.0f;
+                    mPorcentaje = (Math.Abs(totalEuros - totalEurosAnyoAnterior) / Math.Abs(totalEurosAnyoAnterior)) * 100.0f;
                     mPorcentaje = Utils.Instance.checkPorcentaje(mPorcentaje);
                     // Down values get one extra position in the pad width to match the up branch's
                     // layout.
                     textHoy = string.Format("<iconDown> {0}%", ("-" + mPorcentaje.ToString("F")).PadLeft(1 + ((6 - mPorcentaje.ToString("F").Length) * 2) + mPorcentaje.ToString("F").Length));
                 }
 
-                if (mASaleAnyoAnterior == 0)
+                if (totalEurosAnualAnyoAnterior == 0)
                 {
                     textHoyMyMonth = "-";
                     // A "-" on the yearly side is padded to 28 characters so the monthly value
                     // after the separator starts at a similar column.
                     textHoyMyMonth = textHoyMyMonth.PadRight(28);
                 }
-                else if (mASaleAnyo > mASaleAnyoAnterior)
+                else if (totalEurosAnual > totalEurosAnualAnyoAnterior)
                 {
-                    mPorcentaje = (Math.Abs(mASaleAnyo - mASaleAnyoAnterior) / Math.Abs(mASaleAnyoAnterior)) * 100.0f;
+                    mPorcentaje = (Math.Abs(totalEurosAnual - totalEurosAnualAnyoAnterior) / Math.Abs(totalEurosAnualAnyoAnterior)) * 100.0f;
                     mPorcentaje = Utils.Instance.checkPorcentaje(mPorcentaje);
                     textHoyMyMonth = string.Format("<iconUp> {0}%", ("+" + mPorcentaje.ToString("F")).PadLeft(((6 - mPorcentaje.ToString("F").Length) * 2) + mPorcentaje.ToString("F").Length));
                 }
                 else
                 {
-                    mPorcentaje = (Math.Abs(mASaleAnyo - mASaleAnyoAnterior) / Math.Abs(mASaleAnyoAnterior)) * 100.0f;
+                    mPorcentaje = (Math.Abs(totalEurosAnual - totalEurosAnualAnyoAnterior) / Math.Abs(totalEurosAnualAnyoAnterior)) * 100.0f;
                     mPorcentaje = Utils.Instance.checkPorcentaje(mPorcentaje);
                     textHoyMyMonth = string.Format("<iconDown> {0}%", ("-" + mPorcentaje.ToString("F")).PadLeft(1 + ((6 - mPorcentaje.ToString("F").Length) * 2) + mPorcentaje.ToString("F").Length));
                 }
@@ -889,231 +889,231 @@ namespace Victoria
 
                 // Ticket average needs both last year's sales and last year's operations. A zero
                 // in either prints "-".
-                if (mDSale == 0 || mBOps == 0)
+                if (totalEurosAnyoAnterior == 0 || totalOperacionesAnyoAnterior == 0)
                 {
                     textHoy = "-";
                     textHoyMyMonth = textHoyMyMonth.PadRight(28);
                 }
-                else if ((mCSale / mAOps) > (mDSale / mBOps))
+                else if ((totalEuros / totalOperaciones) > (totalEurosAnyoAnterior / totalOperacionesAnyoAnterior))
                 {
-                    mPorcentaje = (Math.Abs((mCSale / mAOps) - (mDSale / mBOps)) / Math.Abs((mDSale / mBOps))) * 100.0f;
+                    mPorcentaje = (Math.Abs((totalEuros / totalOperaciones) - (totalEurosAnyoAnterior / totalOperacionesAnyoAnterior)) / Math.Abs((totalEurosAnyoAnterior / totalOperacionesAnyoAnterior))) * 100.0f;
                     mPorcentaje = Utils.Instance.checkPorcentaje(mPorcentaje);
                     textHoy = string.Format("<iconUp> {0}%", ("+" + mPorcentaje.ToString("F")).PadLeft(((6 - mPorcentaje.ToString("F").Length) * 2) + mPorcentaje.ToString("F").Length));
                 }
                 else
                 {
-                    mPorcentaje = (Math.Abs((mCSale / mAOps) - (mDSale / mBOps)) / Math.Abs((mDSale / mBOps))) * 100.0f;
+                    mPorcentaje = (Math.Abs((totalEuros / totalOperaciones) - (totalEurosAnyoAnterior / totalOperacionesAnyoAnterior)) / Math.Abs((totalEurosAnyoAnterior / totalOperacionesAnyoAnterior))) * 100.0f;
                     mPorcentaje = Utils.Instance.checkPorcentaje(mPorcentaje);
                     textHoy = string.Format("<iconDown> {0}%", ("-" + mPorcentaje.ToString("F")).PadLeft(1 + ((6 - mPorcentaje.ToString("F").Length) * 2) + mPorcentaje.ToString("F").Length));
                 }
 
-                if (mASaleAnyoAnterior == 0 || mAOpsAnyoAnterior == 0)
+                if (totalEurosAnualAnyoAnterior == 0 || totalOperacionesAnualAnyoAnterior == 0)
                 {
                     textHoyMyMonth = "-";
                     textHoyMyMonth = textHoyMyMonth.PadRight(28);
                 }
-                else if ((mASaleAnyo / mAOpsAnyo) > (mASaleAnyoAnterior / mAOpsAnyoAnterior))
+                else if ((totalEurosAnual / totalOperacionesAnual) > (totalEurosAnualAnyoAnterior / totalOperacionesAnualAnyoAnterior))
                 {
-                    mPorcentaje = (Math.Abs((mASaleAnyo / mAOpsAnyo) - (mASaleAnyoAnterior / mAOpsAnyoAnterior)) / Math.Abs((mASaleAnyoAnterior / mAOpsAnyoAnterior))) * 100.0f;
+                    mPorcentaje = (Math.Abs((totalEurosAnual / totalOperacionesAnual) - (totalEurosAnualAnyoAnterior / totalOperacionesAnualAnyoAnterior)) / Math.Abs((totalEurosAnualAnyoAnterior / totalOperacionesAnualAnyoAnterior))) * 100.0f;
                     mPorcentaje = Utils.Instance.checkPorcentaje(mPorcentaje);
                     textHoyMyMonth = string.Format("<iconUp> {0}%", ("+" + mPorcentaje.ToString("F")).PadLeft(((6 - mPorcentaje.ToString("F").Length) * 2) + mPorcentaje.ToString("F").Length));
                 }
                 else
                 {
-                    mPorcentaje = (Math.Abs((mASaleAnyo / mAOpsAnyo) - (mASaleAnyoAnterior / mAOpsAnyoAnterior)) / Math.Abs((mASaleAnyoAnterior / mAOpsAnyoAnterior))) * 100.0f;
+                    mPorcentaje = (Math.Abs((totalEurosAnual / totalOperacionesAnual) - (totalEurosAnualAnyoAnterior / totalOperacionesAnualAnyoAnterior)) / Math.Abs((totalEurosAnualAnyoAnterior / totalOperacionesAnualAnyoAnterior))) * 100.0f;
                     mPorcentaje = Utils.Instance.checkPorcentaje(mPorcentaje);
                     textHoyMyMonth = string.Format("<iconDown> {0}%", ("-" + mPorcentaje.ToString("F")).PadLeft(1 + ((6 - mPorcentaje.ToString("F").Length) * 2) + mPorcentaje.ToString("F").Length));
                 }
 
                 msgWork += "Ticket medio:\n" + textHoyMyMonth + "    /  " + textHoy + "\n";
 
-                if (mERatio == 0)
+                if (margenMedioAnyoAnterior == 0)
                 {
                     textHoy = "-";
                 }
-                else if (mARatio > mERatio)
+                else if (margenMedio > margenMedioAnyoAnterior)
                 {
                     // Margins are compared by subtracting the two percentages, not by dividing.
                     // For example, 32.5% against 30.0% gives "+2.50%", which is percentage points.
-                    mPorcentaje = (Math.Abs(mARatio - mERatio));
+                    mPorcentaje = (Math.Abs(margenMedio - margenMedioAnyoAnterior));
                     mPorcentaje = Utils.Instance.checkPorcentaje(mPorcentaje);
                     textHoy = string.Format("<iconUp> {0}%", ("+" + mPorcentaje.ToString("F")).PadLeft(((6 - mPorcentaje.ToString("F").Length) * 2) + mPorcentaje.ToString("F").Length));
                 }
                 else
                 {
-                    mPorcentaje = (Math.Abs(mARatio - mERatio));
+                    mPorcentaje = (Math.Abs(margenMedio - margenMedioAnyoAnterior));
                     mPorcentaje = Utils.Instance.checkPorcentaje(mPorcentaje);
                     textHoy = string.Format("<iconDown> {0}%", ("-" + mPorcentaje.ToString("F")).PadLeft(1 + ((6 - mPorcentaje.ToString("F").Length) * 2) + mPorcentaje.ToString("F").Length));
                 }
 
-                if (mARatioAnyoAnterior == 0)
+                if (margenMedioAnualAnyoAnterior == 0)
                 {
                     textHoyMyMonth = "-";
                     textHoyMyMonth = textHoyMyMonth.PadRight(28);
                 }
-                else if (mARatioAnyo > mARatioAnyoAnterior)
+                else if (margenMedioAnual > margenMedioAnualAnyoAnterior)
                 {
-                    mPorcentaje = (Math.Abs(mARatioAnyo - mARatioAnyoAnterior));
+                    mPorcentaje = (Math.Abs(margenMedioAnual - margenMedioAnualAnyoAnterior));
                     mPorcentaje = Utils.Instance.checkPorcentaje(mPorcentaje);
                     textHoyMyMonth = string.Format("<iconUp> {0}%", ("+" + mPorcentaje.ToString("F")).PadLeft(((6 - mPorcentaje.ToString("F").Length) * 2) + mPorcentaje.ToString("F").Length));
                 }
                 else
                 {
-                    mPorcentaje = (Math.Abs(mARatioAnyo - mARatioAnyoAnterior));
+                    mPorcentaje = (Math.Abs(margenMedioAnual - margenMedioAnualAnyoAnterior));
                     mPorcentaje = Utils.Instance.checkPorcentaje(mPorcentaje);
                     textHoyMyMonth = string.Format("<iconDown> {0}%", ("-" + mPorcentaje.ToString("F")).PadLeft(1 + ((6 - mPorcentaje.ToString("F").Length) * 2) + mPorcentaje.ToString("F").Length));
                 }
 
                 msgWork += "Margen medio:\n" + textHoyMyMonth + "    /  " + textHoy + "\n";
 
-                if (mBOps == 0)
+                if (totalOperacionesAnyoAnterior == 0)
                 {
                     textHoy = "-";
                 }
-                else if (mAOps > mBOps)
+                else if (totalOperaciones > totalOperacionesAnyoAnterior)
                 {
                     // The int difference is converted to double before dividing, so, for example,
                     // 450 against 400 gives 12.50% rather than an integer result.
-                    mPorcentaje = (Convert.ToDouble(Math.Abs(mAOps - mBOps)) / Convert.ToDouble(Math.Abs(mBOps))) * 100.0;
+                    mPorcentaje = (Convert.ToDouble(Math.Abs(totalOperaciones - totalOperacionesAnyoAnterior)) / Convert.ToDouble(Math.Abs(totalOperacionesAnyoAnterior))) * 100.0;
                     mPorcentaje = Utils.Instance.checkPorcentaje(mPorcentaje);
                     textHoy = string.Format("<iconUp> {0}%", ("+" + mPorcentaje.ToString("F")).PadLeft(((6 - mPorcentaje.ToString("F").Length) * 2) + mPorcentaje.ToString("F").Length));
                 }
                 else
                 {
-                    mPorcentaje = (Convert.ToDouble(Math.Abs(mAOps - mBOps)) / Convert.ToDouble(Math.Abs(mBOps))) * 100.0;
+                    mPorcentaje = (Convert.ToDouble(Math.Abs(totalOperaciones - totalOperacionesAnyoAnterior)) / Convert.ToDouble(Math.Abs(totalOperacionesAnyoAnterior))) * 100.0;
                     mPorcentaje = Utils.Instance.checkPorcentaje(mPorcentaje);
                     textHoy = string.Format("<iconDown> {0}%", ("-" + mPorcentaje.ToString("F")).PadLeft(1 + ((6 - mPorcentaje.ToString("F").Length) * 2) + mPorcentaje.ToString("F").Length));
                 }
 
-                if (mAOpsAnyoAnterior == 0)
+                if (totalOperacionesAnualAnyoAnterior == 0)
                 {
                     textHoyMyMonth = "-";
                     textHoyMyMonth = textHoyMyMonth.PadRight(28);
                 }
-                else if (mAOpsAnyo > mAOpsAnyoAnterior)
+                else if (totalOperacionesAnual > totalOperacionesAnualAnyoAnterior)
                 {
-                    mPorcentaje = (Convert.ToDouble(Math.Abs(mAOpsAnyo - mAOpsAnyoAnterior)) / Convert.ToDouble(Math.Abs(mAOpsAnyoAnterior))) * 100.0;
+                    mPorcentaje = (Convert.ToDouble(Math.Abs(totalOperacionesAnual - totalOperacionesAnualAnyoAnterior)) / Convert.ToDouble(Math.Abs(totalOperacionesAnualAnyoAnterior))) * 100.0;
                     mPorcentaje = Utils.Instance.checkPorcentaje(mPorcentaje);
                     textHoyMyMonth = string.Format("<iconUp> {0}%", ("+" + mPorcentaje.ToString("F")).PadLeft(((6 - mPorcentaje.ToString("F").Length) * 2) + mPorcentaje.ToString("F").Length));
                 }
                 else
                 {
-                    mPorcentaje = (Convert.ToDouble(Math.Abs(mAOpsAnyo - mAOpsAnyoAnterior)) / Convert.ToDouble(Math.Abs(mAOpsAnyoAnterior))) * 100.0;
+                    mPorcentaje = (Convert.ToDouble(Math.Abs(totalOperacionesAnual - totalOperacionesAnualAnyoAnterior)) / Convert.ToDouble(Math.Abs(totalOperacionesAnualAnyoAnterior))) * 100.0;
                     mPorcentaje = Utils.Instance.checkPorcentaje(mPorcentaje);
                     textHoyMyMonth = string.Format("<iconDown> {0}%", ("-" + mPorcentaje.ToString("F")).PadLeft(1 + ((6 - mPorcentaje.ToString("F").Length) * 2) + mPorcentaje.ToString("F").Length));
                 }
 
                 msgWork += "Nº de operaciones:\n" + textHoyMyMonth + "    /  " + textHoy + "\n";
 
-                if (mJU == 0)
+                if (totalUnidadesAnyoAnterior == 0)
                 {
                     textHoy = "-";
                 }
-                else if (mFU > mJU)
+                else if (totalUnidades > totalUnidadesAnyoAnterior)
                 {
-                    mPorcentaje = (Convert.ToDouble(Math.Abs(mFU - mJU)) / Convert.ToDouble(Math.Abs(mJU))) * 100.0;
+                    mPorcentaje = (Convert.ToDouble(Math.Abs(totalUnidades - totalUnidadesAnyoAnterior)) / Convert.ToDouble(Math.Abs(totalUnidadesAnyoAnterior))) * 100.0;
                     mPorcentaje = Utils.Instance.checkPorcentaje(mPorcentaje);
                     textHoy = string.Format("<iconUp> {0}%", ("+" + mPorcentaje.ToString("F")).PadLeft(((6 - mPorcentaje.ToString("F").Length) * 2) + mPorcentaje.ToString("F").Length));
                 }
                 else
                 {
-                    mPorcentaje = (Convert.ToDouble(Math.Abs(mFU - mJU)) / Convert.ToDouble(Math.Abs(mJU))) * 100.0;
+                    mPorcentaje = (Convert.ToDouble(Math.Abs(totalUnidades - totalUnidadesAnyoAnterior)) / Convert.ToDouble(Math.Abs(totalUnidadesAnyoAnterior))) * 100.0;
                     mPorcentaje = Utils.Instance.checkPorcentaje(mPorcentaje);
                     textHoy = string.Format("<iconDown> {0}%", ("-" + mPorcentaje.ToString("F")).PadLeft(1 + ((6 - mPorcentaje.ToString("F").Length) * 2) + mPorcentaje.ToString("F").Length));
                 }
 
-                if (mFUAnyoAnterior == 0)
+                if (totalUnidadesAnualAnyoAnterior == 0)
                 {
                     // This "-" carries a newline before being padded, unlike the other empty
                     // yearly cases. The units line is laid out differently from its neighbours.
                     textHoyMyMonth = "- \n";
                     textHoyMyMonth = textHoyMyMonth.PadRight(28);
                 }
-                else if (mFUAnyo > mFUAnyoAnterior)
+                else if (totalUnidadesAnual > totalUnidadesAnualAnyoAnterior)
                 {
-                    mPorcentaje = (Convert.ToDouble(Math.Abs(mFUAnyo - mFUAnyoAnterior)) / Convert.ToDouble(Math.Abs(mFUAnyoAnterior))) * 100.0;
+                    mPorcentaje = (Convert.ToDouble(Math.Abs(totalUnidadesAnual - totalUnidadesAnualAnyoAnterior)) / Convert.ToDouble(Math.Abs(totalUnidadesAnualAnyoAnterior))) * 100.0;
                     mPorcentaje = Utils.Instance.checkPorcentaje(mPorcentaje);
                     textHoyMyMonth = string.Format("<iconUp> {0}%", ("+" + mPorcentaje.ToString("F")).PadLeft(((6 - mPorcentaje.ToString("F").Length) * 2) + mPorcentaje.ToString("F").Length));
                 }
                 else
                 {
-                    mPorcentaje = (Convert.ToDouble(Math.Abs(mFUAnyo - mFUAnyoAnterior)) / Convert.ToDouble(Math.Abs(mFUAnyoAnterior))) * 100.0;
+                    mPorcentaje = (Convert.ToDouble(Math.Abs(totalUnidadesAnual - totalUnidadesAnualAnyoAnterior)) / Convert.ToDouble(Math.Abs(totalUnidadesAnualAnyoAnterior))) * 100.0;
                     mPorcentaje = Utils.Instance.checkPorcentaje(mPorcentaje);
                     textHoyMyMonth = string.Format("<iconDown> {0}%", ("-" + mPorcentaje.ToString("F")).PadLeft(1 + ((6 - mPorcentaje.ToString("F").Length) * 2) + mPorcentaje.ToString("F").Length));
                 }
 
                 msgWork += "Nº de unidades:\n" + textHoyMyMonth + "    /  " + textHoy + "\n";
 
-                // The recetas comparison uses prescription units: mGU against mHU for the month,
-                // and the *Anyo values for the year.
-                if (mHU == 0)
+                // The recetas comparison uses prescription units: unidadesReceta against
+                // unidadesRecetaAnyoAnterior for the month, and the *Anual values for the year.
+                if (unidadesRecetaAnyoAnterior == 0)
                 {
                     textHoy = "-";
                 }
-                else if (mGU > mHU)
+                else if (unidadesReceta > unidadesRecetaAnyoAnterior)
                 {
-                    mPorcentaje = (Convert.ToDouble(Math.Abs(mGU - mHU)) / Convert.ToDouble(Math.Abs(mHU))) * 100.0;
+                    mPorcentaje = (Convert.ToDouble(Math.Abs(unidadesReceta - unidadesRecetaAnyoAnterior)) / Convert.ToDouble(Math.Abs(unidadesRecetaAnyoAnterior))) * 100.0;
                     mPorcentaje = Utils.Instance.checkPorcentaje(mPorcentaje);
                     textHoy = string.Format("<iconUp> {0}%", ("+" + mPorcentaje.ToString("F")).PadLeft(((6 - mPorcentaje.ToString("F").Length) * 2) + mPorcentaje.ToString("F").Length));
                 }
                 else
                 {
-                    mPorcentaje = (Convert.ToDouble(Math.Abs(mGU - mHU)) / Convert.ToDouble(Math.Abs(mHU))) * 100.0;
+                    mPorcentaje = (Convert.ToDouble(Math.Abs(unidadesReceta - unidadesRecetaAnyoAnterior)) / Convert.ToDouble(Math.Abs(unidadesRecetaAnyoAnterior))) * 100.0;
                     mPorcentaje = Utils.Instance.checkPorcentaje(mPorcentaje);
                     textHoy = string.Format("<iconDown> {0}%", ("-" + mPorcentaje.ToString("F")).PadLeft(1 + ((6 - mPorcentaje.ToString("F").Length) * 2) + mPorcentaje.ToString("F").Length));
                 }
 
-                if (mGUAnyoAnterior == 0)
+                if (unidadesRecetaAnualAnyoAnterior == 0)
                 {
                     textHoyMyMonth = "-";
                     textHoyMyMonth = textHoyMyMonth.PadRight(28);
                 }
-                else if (mGUAnyo > mGUAnyoAnterior)
+                else if (unidadesRecetaAnual > unidadesRecetaAnualAnyoAnterior)
                 {
-                    mPorcentaje = (Convert.ToDouble(Math.Abs(mGUAnyo - mGUAnyoAnterior)) / Convert.ToDouble(Math.Abs(mGUAnyoAnterior))) * 100.0;
+                    mPorcentaje = (Convert.ToDouble(Math.Abs(unidadesRecetaAnual - unidadesRecetaAnualAnyoAnterior)) / Convert.ToDouble(Math.Abs(unidadesRecetaAnualAnyoAnterior))) * 100.0;
                     mPorcentaje = Utils.Instance.checkPorcentaje(mPorcentaje);
                     textHoyMyMonth = string.Format("<iconUp> {0}%", ("+" + mPorcentaje.ToString("F")).PadLeft(((6 - mPorcentaje.ToString("F").Length) * 2) + mPorcentaje.ToString("F").Length));
                 }
                 else
                 {
-                    mPorcentaje = (Convert.ToDouble(Math.Abs(mGUAnyo - mGUAnyoAnterior)) / Convert.ToDouble(Math.Abs(mGUAnyoAnterior))) * 100.0;
+                    mPorcentaje = (Convert.ToDouble(Math.Abs(unidadesRecetaAnual - unidadesRecetaAnualAnyoAnterior)) / Convert.ToDouble(Math.Abs(unidadesRecetaAnualAnyoAnterior))) * 100.0;
                     mPorcentaje = Utils.Instance.checkPorcentaje(mPorcentaje);
                     textHoyMyMonth = string.Format("<iconDown> {0}%", ("-" + mPorcentaje.ToString("F")).PadLeft(1 + ((6 - mPorcentaje.ToString("F").Length) * 2) + mPorcentaje.ToString("F").Length));
                 }
 
                 msgWork += "Nº de recetas:\n" + textHoyMyMonth + "    /  " + textHoy + "\n";
 
-                if (mIU == 0)
+                if (unidadesVentaLibreAnyoAnterior == 0)
                 {
                     textHoy = "-";
                 }
-                else if (mDU > mIU)
+                else if (unidadesVentaLibre > unidadesVentaLibreAnyoAnterior)
                 {
-                    mPorcentaje = (Convert.ToDouble(Math.Abs(mDU - mIU)) / Convert.ToDouble(Math.Abs(mIU))) * 100.0;
+                    mPorcentaje = (Convert.ToDouble(Math.Abs(unidadesVentaLibre - unidadesVentaLibreAnyoAnterior)) / Convert.ToDouble(Math.Abs(unidadesVentaLibreAnyoAnterior))) * 100.0;
                     mPorcentaje = Utils.Instance.checkPorcentaje(mPorcentaje);
                     textHoy = string.Format("<iconUp> {0}%", ("+" + mPorcentaje.ToString("F")).PadLeft(((6 - mPorcentaje.ToString("F").Length) * 2) + mPorcentaje.ToString("F").Length));
                 }
                 else
                 {
-                    mPorcentaje = (Convert.ToDouble(Math.Abs(mDU - mIU)) / Convert.ToDouble(Math.Abs(mIU))) * 100.0;
+                    mPorcentaje = (Convert.ToDouble(Math.Abs(unidadesVentaLibre - unidadesVentaLibreAnyoAnterior)) / Convert.ToDouble(Math.Abs(unidadesVentaLibreAnyoAnterior))) * 100.0;
                     mPorcentaje = Utils.Instance.checkPorcentaje(mPorcentaje);
                     textHoy = string.Format("<iconDown> {0}%", ("-" + mPorcentaje.ToString("F")).PadLeft(1 + ((6 - mPorcentaje.ToString("F").Length) * 2) + mPorcentaje.ToString("F").Length));
                 }
 
-                if (mDUAnyoAnterior == 0)
+                if (unidadesVentaLibreAnualAnyoAnterior == 0)
                 {
                     textHoyMyMonth = "-";
                     textHoyMyMonth = textHoyMyMonth.PadRight(28);
                 }
-                else if (mDUAnyo > mDUAnyoAnterior)
+                else if (unidadesVentaLibreAnual > unidadesVentaLibreAnualAnyoAnterior)
                 {
-                    mPorcentaje = (Convert.ToDouble(Math.Abs(mDUAnyo - mDUAnyoAnterior)) / Convert.ToDouble(Math.Abs(mDUAnyoAnterior))) * 100.0;
+                    mPorcentaje = (Convert.ToDouble(Math.Abs(unidadesVentaLibreAnual - unidadesVentaLibreAnualAnyoAnterior)) / Convert.ToDouble(Math.Abs(unidadesVentaLibreAnualAnyoAnterior))) * 100.0;
                     mPorcentaje = Utils.Instance.checkPorcentaje(mPorcentaje);
                     textHoyMyMonth = string.Format("<iconUp> {0}%", ("+" + mPorcentaje.ToString("F")).PadLeft(((6 - mPorcentaje.ToString("F").Length) * 2) + mPorcentaje.ToString("F").Length));
                 }
                 else
                 {
-                    mPorcentaje = (Convert.ToDouble(Math.Abs(mDUAnyo - mDUAnyoAnterior)) / Convert.ToDouble(Math.Abs(mDUAnyoAnterior))) * 100.0;
+                    mPorcentaje = (Convert.ToDouble(Math.Abs(unidadesVentaLibreAnual - unidadesVentaLibreAnualAnyoAnterior)) / Convert.ToDouble(Math.Abs(unidadesVentaLibreAnualAnyoAnterior))) * 100.0;
                     mPorcentaje = Utils.Instance.checkPorcentaje(mPorcentaje);
                     textHoyMyMonth = string.Format("<iconDown> {0}%", ("-" + mPorcentaje.ToString("F")).PadLeft(1 + ((6 - mPorcentaje.ToString("F").Length) * 2) + mPorcentaje.ToString("F").Length));
                 }
@@ -1121,77 +1121,78 @@ namespace Victoria
                 msgWork += "Nº de venta libre:\n" + textHoyMyMonth + "    /  " + textHoy + "\n";
 
                 // Over-the-counter sales per ticket are compared relatively against last year's
-                // mFRatio. mFRatio stays zero when last year's month had no data.
-                if (mFRatio == 0)
+                // ticketMedioVentaLibreAnyoAnterior, which stays zero when last year's month had no
+                // data.
+                if (ticketMedioVentaLibreAnyoAnterior == 0)
                 {
                     textHoy = "-";
                 }
-                else if (mBRatio > mFRatio)
+                else if (ticketMedioVentaLibre > ticketMedioVentaLibreAnyoAnterior)
                 {
-                    mPorcentaje = (Math.Abs(mBRatio - mFRatio) / Math.Abs(mFRatio)) * 100.0;
+                    mPorcentaje = (Math.Abs(ticketMedioVentaLibre - ticketMedioVentaLibreAnyoAnterior) / Math.Abs(ticketMedioVentaLibreAnyoAnterior)) * 100.0;
                     mPorcentaje = Utils.Instance.checkPorcentaje(mPorcentaje);
                     textHoy = string.Format("<iconUp> {0}%", ("+" + mPorcentaje.ToString("F")).PadLeft(((6 - mPorcentaje.ToString("F").Length) * 2) + mPorcentaje.ToString("F").Length));
                 }
                 else
                 {
-                    mPorcentaje = (Math.Abs(mBRatio - mFRatio) / Math.Abs(mFRatio)) * 100.0;
+                    mPorcentaje = (Math.Abs(ticketMedioVentaLibre - ticketMedioVentaLibreAnyoAnterior) / Math.Abs(ticketMedioVentaLibreAnyoAnterior)) * 100.0;
                     mPorcentaje = Utils.Instance.checkPorcentaje(mPorcentaje);
                     textHoy = string.Format("<iconDown> {0}%", ("-" + mPorcentaje.ToString("F")).PadLeft(1 + ((6 - mPorcentaje.ToString("F").Length) * 2) + mPorcentaje.ToString("F").Length));
                 }
 
-                if (mBRatioAnyoAnterior == 0)
+                if (ticketMedioVentaLibreAnualAnyoAnterior == 0)
                 {
                     textHoyMyMonth = "-";
                     textHoyMyMonth = textHoyMyMonth.PadRight(28);
                 }
-                else if (mBRatioAnyo > mBRatioAnyoAnterior)
+                else if (ticketMedioVentaLibreAnual > ticketMedioVentaLibreAnualAnyoAnterior)
                 {
-                    mPorcentaje = (Math.Abs(mBRatioAnyo - mBRatioAnyoAnterior) / Math.Abs(mBRatioAnyoAnterior)) * 100.0;
+                    mPorcentaje = (Math.Abs(ticketMedioVentaLibreAnual - ticketMedioVentaLibreAnualAnyoAnterior) / Math.Abs(ticketMedioVentaLibreAnualAnyoAnterior)) * 100.0;
                     mPorcentaje = Utils.Instance.checkPorcentaje(mPorcentaje);
                     textHoyMyMonth = string.Format("<iconUp> {0}%", ("+" + mPorcentaje.ToString("F")).PadLeft(((6 - mPorcentaje.ToString("F").Length) * 2) + mPorcentaje.ToString("F").Length));
                 }
                 else
                 {
-                    mPorcentaje = (Math.Abs(mBRatioAnyo - mBRatioAnyoAnterior) / Math.Abs(mBRatioAnyoAnterior)) * 100.0;
+                    mPorcentaje = (Math.Abs(ticketMedioVentaLibreAnual - ticketMedioVentaLibreAnualAnyoAnterior) / Math.Abs(ticketMedioVentaLibreAnualAnyoAnterior)) * 100.0;
                     mPorcentaje = Utils.Instance.checkPorcentaje(mPorcentaje);
                     textHoyMyMonth = string.Format("<iconDown> {0}%", ("-" + mPorcentaje.ToString("F")).PadLeft(1 + ((6 - mPorcentaje.ToString("F").Length) * 2) + mPorcentaje.ToString("F").Length));
                 }
 
                 msgWork += "Venta libre por ticket:\n" + textHoyMyMonth + "    /  " + textHoy + "\n";
 
-                if (mGRatio == 0)
+                if (margenMedioVentaLibreAnyoAnterior == 0)
                 {
                     textHoy = "-";
                 }
-                else if (mCRatio > mGRatio)
+                else if (margenMedioVentaLibre > margenMedioVentaLibreAnyoAnterior)
                 {
                     // Over-the-counter margin is again a difference in points, like the average
                     // margin above.
-                    mPorcentaje = (Math.Abs(mCRatio - mGRatio));
+                    mPorcentaje = (Math.Abs(margenMedioVentaLibre - margenMedioVentaLibreAnyoAnterior));
                     mPorcentaje = Utils.Instance.checkPorcentaje(mPorcentaje);
                     textHoy = string.Format("<iconUp> {0}%", ("+" + mPorcentaje.ToString("F")).PadLeft(((6 - mPorcentaje.ToString("F").Length) * 2) + mPorcentaje.ToString("F").Length));
                 }
                 else
                 {
-                    mPorcentaje = (Math.Abs(mCRatio - mGRatio));
+                    mPorcentaje = (Math.Abs(margenMedioVentaLibre - margenMedioVentaLibreAnyoAnterior));
                     mPorcentaje = Utils.Instance.checkPorcentaje(mPorcentaje);
                     textHoy = string.Format("<iconDown> {0}%", ("-" + mPorcentaje.ToString("F")).PadLeft(1 + ((6 - mPorcentaje.ToString("F").Length) * 2) + mPorcentaje.ToString("F").Length));
                 }
 
-                if (mCRatioAnyoAnterior == 0)
+                if (margenMedioVentaLibreAnualAnyoAnterior == 0)
                 {
                     textHoyMyMonth = "-";
                     textHoyMyMonth = textHoyMyMonth.PadRight(28);
                 }
-                else if (mCRatioAnyo > mCRatioAnyoAnterior)
+                else if (margenMedioVentaLibreAnual > margenMedioVentaLibreAnualAnyoAnterior)
                 {
-                    mPorcentaje = (Math.Abs(mCRatioAnyo - mCRatioAnyoAnterior));
+                    mPorcentaje = (Math.Abs(margenMedioVentaLibreAnual - margenMedioVentaLibreAnualAnyoAnterior));
                     mPorcentaje = Utils.Instance.checkPorcentaje(mPorcentaje);
                     textHoyMyMonth = string.Format("<iconUp> {0}%", ("+" + mPorcentaje.ToString("F")).PadLeft(((6 - mPorcentaje.ToString("F").Length) * 2) + mPorcentaje.ToString("F").Length));
                 }
                 else
                 {
-                    mPorcentaje = (Math.Abs(mCRatioAnyo - mCRatioAnyoAnterior));
+                    mPorcentaje = (Math.Abs(margenMedioVentaLibreAnual - margenMedioVentaLibreAnualAnyoAnterior));
                     mPorcentaje = Utils.Instance.checkPorcentaje(mPorcentaje);
                     textHoyMyMonth = string.Format("<iconDown> {0}%", ("-" + mPorcentaje.ToString("F")).PadLeft(1 + ((6 - mPorcentaje.ToString("F").Length) * 2) + mPorcentaje.ToString("F").Length));
                 }
@@ -1201,41 +1202,42 @@ namespace Victoria
 
 
 
-                // Last year's lines per operation are computed here as doubles. With mBOps at zero
-                // the quotient would be NaN or Infinity, so that case is "no data" too.
-                if (mBOps == 0 || (Convert.ToDouble(mCU) / Convert.ToDouble(mBOps)) == 0.0)
+                // Last year's lines per operation are computed here as doubles. With
+                // totalOperacionesAnyoAnterior at zero the quotient would be NaN or Infinity, so that
+                // case is "no data" too.
+                if (totalOperacionesAnyoAnterior == 0 || (Convert.ToDouble(totalLineasAnyoAnterior) / Convert.ToDouble(totalOperacionesAnyoAnterior)) == 0.0)
                 {
                     textHoy = "-";
                 }
-                else if ((Convert.ToDouble(mEU) / Convert.ToDouble(mAOps)) > (Convert.ToDouble(mCU) / Convert.ToDouble(mBOps)))
+                else if ((Convert.ToDouble(totalLineas) / Convert.ToDouble(totalOperaciones)) > (Convert.ToDouble(totalLineasAnyoAnterior) / Convert.ToDouble(totalOperacionesAnyoAnterior)))
                 {
                     // Lines per operation are compared as an absolute difference and printed
                     // without a % sign. For example, 3.20 against 3.00 prints "+0.20".
-                    mPorcentaje = Math.Abs((Convert.ToDouble(mEU) / Convert.ToDouble(mAOps)) - (Convert.ToDouble(mCU) / Convert.ToDouble(mBOps)));
+                    mPorcentaje = Math.Abs((Convert.ToDouble(totalLineas) / Convert.ToDouble(totalOperaciones)) - (Convert.ToDouble(totalLineasAnyoAnterior) / Convert.ToDouble(totalOperacionesAnyoAnterior)));
                     mPorcentaje = Utils.Instance.checkPorcentaje(mPorcentaje);
                     textHoy = string.Format("<iconUp> {0}", ("+" + mPorcentaje.ToString("F")).PadLeft(((6 - mPorcentaje.ToString("F").Length) * 2) + mPorcentaje.ToString("F").Length));
                 }
                 else
                 {
-                    mPorcentaje = Math.Abs((Convert.ToDouble(mEU) / Convert.ToDouble(mAOps)) - (Convert.ToDouble(mCU) / Convert.ToDouble(mBOps)));
+                    mPorcentaje = Math.Abs((Convert.ToDouble(totalLineas) / Convert.ToDouble(totalOperaciones)) - (Convert.ToDouble(totalLineasAnyoAnterior) / Convert.ToDouble(totalOperacionesAnyoAnterior)));
                     mPorcentaje = Utils.Instance.checkPorcentaje(mPorcentaje);
                     textHoy = string.Format("<iconDown> {0}", ("-" + mPorcentaje.ToString("F")).PadLeft(1 + ((6 - mPorcentaje.ToString("F").Length) * 2) + mPorcentaje.ToString("F").Length));
                 }
 
-                if (mAOpsAnyoAnterior == 0 || (Convert.ToDouble(mEUAnyoAnterior) / Convert.ToDouble(mAOpsAnyoAnterior)) == 0.0)
+                if (totalOperacionesAnualAnyoAnterior == 0 || (Convert.ToDouble(totalLineasAnualAnyoAnterior) / Convert.ToDouble(totalOperacionesAnualAnyoAnterior)) == 0.0)
                 {
                     textHoyMyMonth = "-";
                     textHoyMyMonth = textHoyMyMonth.PadRight(28);
                 }
-                else if ((Convert.ToDouble(mEUAnyo) / Convert.ToDouble(mAOpsAnyo)) > (Convert.ToDouble(mEUAnyoAnterior) / Convert.ToDouble(mAOpsAnyoAnterior)))
+                else if ((Convert.ToDouble(totalLineasAnual) / Convert.ToDouble(totalOperacionesAnual)) > (Convert.ToDouble(totalLineasAnualAnyoAnterior) / Convert.ToDouble(totalOperacionesAnualAnyoAnterior)))
                 {
-                    mPorcentaje = Math.Abs((Convert.ToDouble(mEUAnyo) / Convert.ToDouble(mAOpsAnyo)) - (Convert.ToDouble(mEUAnyoAnterior) / Convert.ToDouble(mAOpsAnyoAnterior)));
+                    mPorcentaje = Math.Abs((Convert.ToDouble(totalLineasAnual) / Convert.ToDouble(totalOperacionesAnual)) - (Convert.ToDouble(totalLineasAnualAnyoAnterior) / Convert.ToDouble(totalOperacionesAnualAnyoAnterior)));
                     mPorcentaje = Utils.Instance.checkPorcentaje(mPorcentaje);
                     textHoyMyMonth = string.Format("<iconUp> {0}", ("+" + mPorcentaje.ToString("F")).PadLeft(((6 - mPorcentaje.ToString("F").Length) * 2) + mPorcentaje.ToString("F").Length));
                 }
                 else
                 {
-                    mPorcentaje = Math.Abs((Convert.ToDouble(mEUAnyo) / Convert.ToDouble(mAOpsAnyo)) - (Convert.ToDouble(mEUAnyoAnterior) / Convert.ToDouble(mAOpsAnyoAnterior)));
+                    mPorcentaje = Math.Abs((Convert.ToDouble(totalLineasAnual) / Convert.ToDouble(totalOperacionesAnual)) - (Convert.ToDouble(totalLineasAnualAnyoAnterior) / Convert.ToDouble(totalOperacionesAnualAnyoAnterior)));
                     mPorcentaje = Utils.Instance.checkPorcentaje(mPorcentaje);
                     textHoyMyMonth = string.Format("<iconDown> {0}", ("-" + mPorcentaje.ToString("F")).PadLeft(1 + ((6 - mPorcentaje.ToString("F").Length) * 2) + mPorcentaje.ToString("F").Length));
                 }
