@@ -832,19 +832,19 @@ namespace Victoria
                 msgWork += "\n\n</datosFacturacionAnualAnyoAnterior>";
 
 
-                // Each comparison line prints the yearly change first (textHoyMyMonth), then the
-                // monthly change (textHoy), separated by "    /  ".
+                // Each comparison line prints the yearly change first (textAnual), then the
+                // monthly change (textMes), separated by "    /  ".
                 msgWork += string.Format("\n\n<datosComparativa><b>Comparativa anual/mensual {0} vs {1}</b>\n", myear, myear - 1);
 
                 //Textos
-                string textHoy = "";
-                string textHoyMyMonth = "";
+                string textMes = "";
+                string textAnual = "";
 
                 // totalEuros now holds the month's total when the month had sales, so this compares
                 // this month with the same month last year.
                 if (totalEurosAnyoAnterior == 0)
                 {
-                    textHoy = "-";
+                    textMes = "-";
                 }
                 else if (totalEuros > totalEurosAnyoAnterior)
                 {
@@ -854,7 +854,7 @@ namespace Victoria
                     // spaces per missing digit to roughly align the columns. For example, "5.00"
                     // (n = 4) pads "+5.00" to width 8. "12.34" (n = 5) pads "+12.34" to width 7,
                     // adding one space.
-                    textHoy = string.Format("<iconUp> {0}%", ("+" + mPorcentaje.ToString("F")).PadLeft(((6 - mPorcentaje.ToString("F").Length) * 2) + mPorcentaje.ToString("F").Length));
+                    textMes = string.Format("<iconUp> {0}%", ("+" + mPorcentaje.ToString("F")).PadLeft(((6 - mPorcentaje.ToString("F").Length) * 2) + mPorcentaje.ToString("F").Length));
                 }
                 else
                 {
@@ -862,74 +862,74 @@ namespace Victoria
                     mPorcentaje = Utils.Instance.checkPorcentaje(mPorcentaje);
                     // Down values get one extra position in the pad width to match the up branch's
                     // layout.
-                    textHoy = string.Format("<iconDown> {0}%", ("-" + mPorcentaje.ToString("F")).PadLeft(1 + ((6 - mPorcentaje.ToString("F").Length) * 2) + mPorcentaje.ToString("F").Length));
+                    textMes = string.Format("<iconDown> {0}%", ("-" + mPorcentaje.ToString("F")).PadLeft(1 + ((6 - mPorcentaje.ToString("F").Length) * 2) + mPorcentaje.ToString("F").Length));
                 }
 
                 if (totalEurosAnualAnyoAnterior == 0)
                 {
-                    textHoyMyMonth = "-";
+                    textAnual = "-";
                     // A "-" on the yearly side is padded to 28 characters so the monthly value
                     // after the separator starts at a similar column.
-                    textHoyMyMonth = textHoyMyMonth.PadRight(28);
+                    textAnual = textAnual.PadRight(28);
                 }
                 else if (totalEurosAnual > totalEurosAnualAnyoAnterior)
                 {
                     mPorcentaje = (Math.Abs(totalEurosAnual - totalEurosAnualAnyoAnterior) / Math.Abs(totalEurosAnualAnyoAnterior)) * 100.0f;
                     mPorcentaje = Utils.Instance.checkPorcentaje(mPorcentaje);
-                    textHoyMyMonth = string.Format("<iconUp> {0}%", ("+" + mPorcentaje.ToString("F")).PadLeft(((6 - mPorcentaje.ToString("F").Length) * 2) + mPorcentaje.ToString("F").Length));
+                    textAnual = string.Format("<iconUp> {0}%", ("+" + mPorcentaje.ToString("F")).PadLeft(((6 - mPorcentaje.ToString("F").Length) * 2) + mPorcentaje.ToString("F").Length));
                 }
                 else
                 {
                     mPorcentaje = (Math.Abs(totalEurosAnual - totalEurosAnualAnyoAnterior) / Math.Abs(totalEurosAnualAnyoAnterior)) * 100.0f;
                     mPorcentaje = Utils.Instance.checkPorcentaje(mPorcentaje);
-                    textHoyMyMonth = string.Format("<iconDown> {0}%", ("-" + mPorcentaje.ToString("F")).PadLeft(1 + ((6 - mPorcentaje.ToString("F").Length) * 2) + mPorcentaje.ToString("F").Length));
+                    textAnual = string.Format("<iconDown> {0}%", ("-" + mPorcentaje.ToString("F")).PadLeft(1 + ((6 - mPorcentaje.ToString("F").Length) * 2) + mPorcentaje.ToString("F").Length));
                 }
 
-                msgWork += "Facturación:\n" + textHoyMyMonth + "    /  " + textHoy + "\n";
+                msgWork += "Facturación:\n" + textAnual + "    /  " + textMes + "\n";
 
                 // Ticket average needs both last year's sales and last year's operations. A zero
                 // in either prints "-".
                 if (totalEurosAnyoAnterior == 0 || totalOperacionesAnyoAnterior == 0)
                 {
-                    textHoy = "-";
-                    textHoyMyMonth = textHoyMyMonth.PadRight(28);
+                    textMes = "-";
+                    textAnual = textAnual.PadRight(28);
                 }
                 else if ((totalEuros / totalOperaciones) > (totalEurosAnyoAnterior / totalOperacionesAnyoAnterior))
                 {
                     mPorcentaje = (Math.Abs((totalEuros / totalOperaciones) - (totalEurosAnyoAnterior / totalOperacionesAnyoAnterior)) / Math.Abs((totalEurosAnyoAnterior / totalOperacionesAnyoAnterior))) * 100.0f;
                     mPorcentaje = Utils.Instance.checkPorcentaje(mPorcentaje);
-                    textHoy = string.Format("<iconUp> {0}%", ("+" + mPorcentaje.ToString("F")).PadLeft(((6 - mPorcentaje.ToString("F").Length) * 2) + mPorcentaje.ToString("F").Length));
+                    textMes = string.Format("<iconUp> {0}%", ("+" + mPorcentaje.ToString("F")).PadLeft(((6 - mPorcentaje.ToString("F").Length) * 2) + mPorcentaje.ToString("F").Length));
                 }
                 else
                 {
                     mPorcentaje = (Math.Abs((totalEuros / totalOperaciones) - (totalEurosAnyoAnterior / totalOperacionesAnyoAnterior)) / Math.Abs((totalEurosAnyoAnterior / totalOperacionesAnyoAnterior))) * 100.0f;
                     mPorcentaje = Utils.Instance.checkPorcentaje(mPorcentaje);
-                    textHoy = string.Format("<iconDown> {0}%", ("-" + mPorcentaje.ToString("F")).PadLeft(1 + ((6 - mPorcentaje.ToString("F").Length) * 2) + mPorcentaje.ToString("F").Length));
+                    textMes = string.Format("<iconDown> {0}%", ("-" + mPorcentaje.ToString("F")).PadLeft(1 + ((6 - mPorcentaje.ToString("F").Length) * 2) + mPorcentaje.ToString("F").Length));
                 }
 
                 if (totalEurosAnualAnyoAnterior == 0 || totalOperacionesAnualAnyoAnterior == 0)
                 {
-                    textHoyMyMonth = "-";
-                    textHoyMyMonth = textHoyMyMonth.PadRight(28);
+                    textAnual = "-";
+                    textAnual = textAnual.PadRight(28);
                 }
                 else if ((totalEurosAnual / totalOperacionesAnual) > (totalEurosAnualAnyoAnterior / totalOperacionesAnualAnyoAnterior))
                 {
                     mPorcentaje = (Math.Abs((totalEurosAnual / totalOperacionesAnual) - (totalEurosAnualAnyoAnterior / totalOperacionesAnualAnyoAnterior)) / Math.Abs((totalEurosAnualAnyoAnterior / totalOperacionesAnualAnyoAnterior))) * 100.0f;
                     mPorcentaje = Utils.Instance.checkPorcentaje(mPorcentaje);
-                    textHoyMyMonth = string.Format("<iconUp> {0}%", ("+" + mPorcentaje.ToString("F")).PadLeft(((6 - mPorcentaje.ToString("F").Length) * 2) + mPorcentaje.ToString("F").Length));
+                    textAnual = string.Format("<iconUp> {0}%", ("+" + mPorcentaje.ToString("F")).PadLeft(((6 - mPorcentaje.ToString("F").Length) * 2) + mPorcentaje.ToString("F").Length));
                 }
                 else
                 {
                     mPorcentaje = (Math.Abs((totalEurosAnual / totalOperacionesAnual) - (totalEurosAnualAnyoAnterior / totalOperacionesAnualAnyoAnterior)) / Math.Abs((totalEurosAnualAnyoAnterior / totalOperacionesAnualAnyoAnterior))) * 100.0f;
                     mPorcentaje = Utils.Instance.checkPorcentaje(mPorcentaje);
-                    textHoyMyMonth = string.Format("<iconDown> {0}%", ("-" + mPorcentaje.ToString("F")).PadLeft(1 + ((6 - mPorcentaje.ToString("F").Length) * 2) + mPorcentaje.ToString("F").Length));
+                    textAnual = string.Format("<iconDown> {0}%", ("-" + mPorcentaje.ToString("F")).PadLeft(1 + ((6 - mPorcentaje.ToString("F").Length) * 2) + mPorcentaje.ToString("F").Length));
                 }
 
-                msgWork += "Ticket medio:\n" + textHoyMyMonth + "    /  " + textHoy + "\n";
+                msgWork += "Ticket medio:\n" + textAnual + "    /  " + textMes + "\n";
 
                 if (margenMedioAnyoAnterior == 0)
                 {
-                    textHoy = "-";
+                    textMes = "-";
                 }
                 else if (margenMedio > margenMedioAnyoAnterior)
                 {
@@ -937,38 +937,38 @@ namespace Victoria
                     // For example, 32.5% against 30.0% gives "+2.50%", which is percentage points.
                     mPorcentaje = (Math.Abs(margenMedio - margenMedioAnyoAnterior));
                     mPorcentaje = Utils.Instance.checkPorcentaje(mPorcentaje);
-                    textHoy = string.Format("<iconUp> {0}%", ("+" + mPorcentaje.ToString("F")).PadLeft(((6 - mPorcentaje.ToString("F").Length) * 2) + mPorcentaje.ToString("F").Length));
+                    textMes = string.Format("<iconUp> {0}%", ("+" + mPorcentaje.ToString("F")).PadLeft(((6 - mPorcentaje.ToString("F").Length) * 2) + mPorcentaje.ToString("F").Length));
                 }
                 else
                 {
                     mPorcentaje = (Math.Abs(margenMedio - margenMedioAnyoAnterior));
                     mPorcentaje = Utils.Instance.checkPorcentaje(mPorcentaje);
-                    textHoy = string.Format("<iconDown> {0}%", ("-" + mPorcentaje.ToString("F")).PadLeft(1 + ((6 - mPorcentaje.ToString("F").Length) * 2) + mPorcentaje.ToString("F").Length));
+                    textMes = string.Format("<iconDown> {0}%", ("-" + mPorcentaje.ToString("F")).PadLeft(1 + ((6 - mPorcentaje.ToString("F").Length) * 2) + mPorcentaje.ToString("F").Length));
                 }
 
                 if (margenMedioAnualAnyoAnterior == 0)
                 {
-                    textHoyMyMonth = "-";
-                    textHoyMyMonth = textHoyMyMonth.PadRight(28);
+                    textAnual = "-";
+                    textAnual = textAnual.PadRight(28);
                 }
                 else if (margenMedioAnual > margenMedioAnualAnyoAnterior)
                 {
                     mPorcentaje = (Math.Abs(margenMedioAnual - margenMedioAnualAnyoAnterior));
                     mPorcentaje = Utils.Instance.checkPorcentaje(mPorcentaje);
-                    textHoyMyMonth = string.Format("<iconUp> {0}%", ("+" + mPorcentaje.ToString("F")).PadLeft(((6 - mPorcentaje.ToString("F").Length) * 2) + mPorcentaje.ToString("F").Length));
+                    textAnual = string.Format("<iconUp> {0}%", ("+" + mPorcentaje.ToString("F")).PadLeft(((6 - mPorcentaje.ToString("F").Length) * 2) + mPorcentaje.ToString("F").Length));
                 }
                 else
                 {
                     mPorcentaje = (Math.Abs(margenMedioAnual - margenMedioAnualAnyoAnterior));
                     mPorcentaje = Utils.Instance.checkPorcentaje(mPorcentaje);
-                    textHoyMyMonth = string.Format("<iconDown> {0}%", ("-" + mPorcentaje.ToString("F")).PadLeft(1 + ((6 - mPorcentaje.ToString("F").Length) * 2) + mPorcentaje.ToString("F").Length));
+                    textAnual = string.Format("<iconDown> {0}%", ("-" + mPorcentaje.ToString("F")).PadLeft(1 + ((6 - mPorcentaje.ToString("F").Length) * 2) + mPorcentaje.ToString("F").Length));
                 }
 
-                msgWork += "Margen medio:\n" + textHoyMyMonth + "    /  " + textHoy + "\n";
+                msgWork += "Margen medio:\n" + textAnual + "    /  " + textMes + "\n";
 
                 if (totalOperacionesAnyoAnterior == 0)
                 {
-                    textHoy = "-";
+                    textMes = "-";
                 }
                 else if (totalOperaciones > totalOperacionesAnyoAnterior)
                 {
@@ -976,193 +976,193 @@ namespace Victoria
                     // 450 against 400 gives 12.50% rather than an integer result.
                     mPorcentaje = (Convert.ToDouble(Math.Abs(totalOperaciones - totalOperacionesAnyoAnterior)) / Convert.ToDouble(Math.Abs(totalOperacionesAnyoAnterior))) * 100.0;
                     mPorcentaje = Utils.Instance.checkPorcentaje(mPorcentaje);
-                    textHoy = string.Format("<iconUp> {0}%", ("+" + mPorcentaje.ToString("F")).PadLeft(((6 - mPorcentaje.ToString("F").Length) * 2) + mPorcentaje.ToString("F").Length));
+                    textMes = string.Format("<iconUp> {0}%", ("+" + mPorcentaje.ToString("F")).PadLeft(((6 - mPorcentaje.ToString("F").Length) * 2) + mPorcentaje.ToString("F").Length));
                 }
                 else
                 {
                     mPorcentaje = (Convert.ToDouble(Math.Abs(totalOperaciones - totalOperacionesAnyoAnterior)) / Convert.ToDouble(Math.Abs(totalOperacionesAnyoAnterior))) * 100.0;
                     mPorcentaje = Utils.Instance.checkPorcentaje(mPorcentaje);
-                    textHoy = string.Format("<iconDown> {0}%", ("-" + mPorcentaje.ToString("F")).PadLeft(1 + ((6 - mPorcentaje.ToString("F").Length) * 2) + mPorcentaje.ToString("F").Length));
+                    textMes = string.Format("<iconDown> {0}%", ("-" + mPorcentaje.ToString("F")).PadLeft(1 + ((6 - mPorcentaje.ToString("F").Length) * 2) + mPorcentaje.ToString("F").Length));
                 }
 
                 if (totalOperacionesAnualAnyoAnterior == 0)
                 {
-                    textHoyMyMonth = "-";
-                    textHoyMyMonth = textHoyMyMonth.PadRight(28);
+                    textAnual = "-";
+                    textAnual = textAnual.PadRight(28);
                 }
                 else if (totalOperacionesAnual > totalOperacionesAnualAnyoAnterior)
                 {
                     mPorcentaje = (Convert.ToDouble(Math.Abs(totalOperacionesAnual - totalOperacionesAnualAnyoAnterior)) / Convert.ToDouble(Math.Abs(totalOperacionesAnualAnyoAnterior))) * 100.0;
                     mPorcentaje = Utils.Instance.checkPorcentaje(mPorcentaje);
-                    textHoyMyMonth = string.Format("<iconUp> {0}%", ("+" + mPorcentaje.ToString("F")).PadLeft(((6 - mPorcentaje.ToString("F").Length) * 2) + mPorcentaje.ToString("F").Length));
+                    textAnual = string.Format("<iconUp> {0}%", ("+" + mPorcentaje.ToString("F")).PadLeft(((6 - mPorcentaje.ToString("F").Length) * 2) + mPorcentaje.ToString("F").Length));
                 }
                 else
                 {
                     mPorcentaje = (Convert.ToDouble(Math.Abs(totalOperacionesAnual - totalOperacionesAnualAnyoAnterior)) / Convert.ToDouble(Math.Abs(totalOperacionesAnualAnyoAnterior))) * 100.0;
                     mPorcentaje = Utils.Instance.checkPorcentaje(mPorcentaje);
-                    textHoyMyMonth = string.Format("<iconDown> {0}%", ("-" + mPorcentaje.ToString("F")).PadLeft(1 + ((6 - mPorcentaje.ToString("F").Length) * 2) + mPorcentaje.ToString("F").Length));
+                    textAnual = string.Format("<iconDown> {0}%", ("-" + mPorcentaje.ToString("F")).PadLeft(1 + ((6 - mPorcentaje.ToString("F").Length) * 2) + mPorcentaje.ToString("F").Length));
                 }
 
-                msgWork += "Nº de operaciones:\n" + textHoyMyMonth + "    /  " + textHoy + "\n";
+                msgWork += "Nº de operaciones:\n" + textAnual + "    /  " + textMes + "\n";
 
                 if (totalUnidadesAnyoAnterior == 0)
                 {
-                    textHoy = "-";
+                    textMes = "-";
                 }
                 else if (totalUnidades > totalUnidadesAnyoAnterior)
                 {
                     mPorcentaje = (Convert.ToDouble(Math.Abs(totalUnidades - totalUnidadesAnyoAnterior)) / Convert.ToDouble(Math.Abs(totalUnidadesAnyoAnterior))) * 100.0;
                     mPorcentaje = Utils.Instance.checkPorcentaje(mPorcentaje);
-                    textHoy = string.Format("<iconUp> {0}%", ("+" + mPorcentaje.ToString("F")).PadLeft(((6 - mPorcentaje.ToString("F").Length) * 2) + mPorcentaje.ToString("F").Length));
+                    textMes = string.Format("<iconUp> {0}%", ("+" + mPorcentaje.ToString("F")).PadLeft(((6 - mPorcentaje.ToString("F").Length) * 2) + mPorcentaje.ToString("F").Length));
                 }
                 else
                 {
                     mPorcentaje = (Convert.ToDouble(Math.Abs(totalUnidades - totalUnidadesAnyoAnterior)) / Convert.ToDouble(Math.Abs(totalUnidadesAnyoAnterior))) * 100.0;
                     mPorcentaje = Utils.Instance.checkPorcentaje(mPorcentaje);
-                    textHoy = string.Format("<iconDown> {0}%", ("-" + mPorcentaje.ToString("F")).PadLeft(1 + ((6 - mPorcentaje.ToString("F").Length) * 2) + mPorcentaje.ToString("F").Length));
+                    textMes = string.Format("<iconDown> {0}%", ("-" + mPorcentaje.ToString("F")).PadLeft(1 + ((6 - mPorcentaje.ToString("F").Length) * 2) + mPorcentaje.ToString("F").Length));
                 }
 
                 if (totalUnidadesAnualAnyoAnterior == 0)
                 {
                     // This "-" carries a newline before being padded, unlike the other empty
                     // yearly cases. The units line is laid out differently from its neighbours.
-                    textHoyMyMonth = "- \n";
-                    textHoyMyMonth = textHoyMyMonth.PadRight(28);
+                    textAnual = "- \n";
+                    textAnual = textAnual.PadRight(28);
                 }
                 else if (totalUnidadesAnual > totalUnidadesAnualAnyoAnterior)
                 {
                     mPorcentaje = (Convert.ToDouble(Math.Abs(totalUnidadesAnual - totalUnidadesAnualAnyoAnterior)) / Convert.ToDouble(Math.Abs(totalUnidadesAnualAnyoAnterior))) * 100.0;
                     mPorcentaje = Utils.Instance.checkPorcentaje(mPorcentaje);
-                    textHoyMyMonth = string.Format("<iconUp> {0}%", ("+" + mPorcentaje.ToString("F")).PadLeft(((6 - mPorcentaje.ToString("F").Length) * 2) + mPorcentaje.ToString("F").Length));
+                    textAnual = string.Format("<iconUp> {0}%", ("+" + mPorcentaje.ToString("F")).PadLeft(((6 - mPorcentaje.ToString("F").Length) * 2) + mPorcentaje.ToString("F").Length));
                 }
                 else
                 {
                     mPorcentaje = (Convert.ToDouble(Math.Abs(totalUnidadesAnual - totalUnidadesAnualAnyoAnterior)) / Convert.ToDouble(Math.Abs(totalUnidadesAnualAnyoAnterior))) * 100.0;
                     mPorcentaje = Utils.Instance.checkPorcentaje(mPorcentaje);
-                    textHoyMyMonth = string.Format("<iconDown> {0}%", ("-" + mPorcentaje.ToString("F")).PadLeft(1 + ((6 - mPorcentaje.ToString("F").Length) * 2) + mPorcentaje.ToString("F").Length));
+                    textAnual = string.Format("<iconDown> {0}%", ("-" + mPorcentaje.ToString("F")).PadLeft(1 + ((6 - mPorcentaje.ToString("F").Length) * 2) + mPorcentaje.ToString("F").Length));
                 }
 
-                msgWork += "Nº de unidades:\n" + textHoyMyMonth + "    /  " + textHoy + "\n";
+                msgWork += "Nº de unidades:\n" + textAnual + "    /  " + textMes + "\n";
 
                 // The recetas comparison uses prescription units: unidadesReceta against
                 // unidadesRecetaAnyoAnterior for the month, and the *Anual values for the year.
                 if (unidadesRecetaAnyoAnterior == 0)
                 {
-                    textHoy = "-";
+                    textMes = "-";
                 }
                 else if (unidadesReceta > unidadesRecetaAnyoAnterior)
                 {
                     mPorcentaje = (Convert.ToDouble(Math.Abs(unidadesReceta - unidadesRecetaAnyoAnterior)) / Convert.ToDouble(Math.Abs(unidadesRecetaAnyoAnterior))) * 100.0;
                     mPorcentaje = Utils.Instance.checkPorcentaje(mPorcentaje);
-                    textHoy = string.Format("<iconUp> {0}%", ("+" + mPorcentaje.ToString("F")).PadLeft(((6 - mPorcentaje.ToString("F").Length) * 2) + mPorcentaje.ToString("F").Length));
+                    textMes = string.Format("<iconUp> {0}%", ("+" + mPorcentaje.ToString("F")).PadLeft(((6 - mPorcentaje.ToString("F").Length) * 2) + mPorcentaje.ToString("F").Length));
                 }
                 else
                 {
                     mPorcentaje = (Convert.ToDouble(Math.Abs(unidadesReceta - unidadesRecetaAnyoAnterior)) / Convert.ToDouble(Math.Abs(unidadesRecetaAnyoAnterior))) * 100.0;
                     mPorcentaje = Utils.Instance.checkPorcentaje(mPorcentaje);
-                    textHoy = string.Format("<iconDown> {0}%", ("-" + mPorcentaje.ToString("F")).PadLeft(1 + ((6 - mPorcentaje.ToString("F").Length) * 2) + mPorcentaje.ToString("F").Length));
+                    textMes = string.Format("<iconDown> {0}%", ("-" + mPorcentaje.ToString("F")).PadLeft(1 + ((6 - mPorcentaje.ToString("F").Length) * 2) + mPorcentaje.ToString("F").Length));
                 }
 
                 if (unidadesRecetaAnualAnyoAnterior == 0)
                 {
-                    textHoyMyMonth = "-";
-                    textHoyMyMonth = textHoyMyMonth.PadRight(28);
+                    textAnual = "-";
+                    textAnual = textAnual.PadRight(28);
                 }
                 else if (unidadesRecetaAnual > unidadesRecetaAnualAnyoAnterior)
                 {
                     mPorcentaje = (Convert.ToDouble(Math.Abs(unidadesRecetaAnual - unidadesRecetaAnualAnyoAnterior)) / Convert.ToDouble(Math.Abs(unidadesRecetaAnualAnyoAnterior))) * 100.0;
                     mPorcentaje = Utils.Instance.checkPorcentaje(mPorcentaje);
-                    textHoyMyMonth = string.Format("<iconUp> {0}%", ("+" + mPorcentaje.ToString("F")).PadLeft(((6 - mPorcentaje.ToString("F").Length) * 2) + mPorcentaje.ToString("F").Length));
+                    textAnual = string.Format("<iconUp> {0}%", ("+" + mPorcentaje.ToString("F")).PadLeft(((6 - mPorcentaje.ToString("F").Length) * 2) + mPorcentaje.ToString("F").Length));
                 }
                 else
                 {
                     mPorcentaje = (Convert.ToDouble(Math.Abs(unidadesRecetaAnual - unidadesRecetaAnualAnyoAnterior)) / Convert.ToDouble(Math.Abs(unidadesRecetaAnualAnyoAnterior))) * 100.0;
                     mPorcentaje = Utils.Instance.checkPorcentaje(mPorcentaje);
-                    textHoyMyMonth = string.Format("<iconDown> {0}%", ("-" + mPorcentaje.ToString("F")).PadLeft(1 + ((6 - mPorcentaje.ToString("F").Length) * 2) + mPorcentaje.ToString("F").Length));
+                    textAnual = string.Format("<iconDown> {0}%", ("-" + mPorcentaje.ToString("F")).PadLeft(1 + ((6 - mPorcentaje.ToString("F").Length) * 2) + mPorcentaje.ToString("F").Length));
                 }
 
-                msgWork += "Nº de recetas:\n" + textHoyMyMonth + "    /  " + textHoy + "\n";
+                msgWork += "Nº de recetas:\n" + textAnual + "    /  " + textMes + "\n";
 
                 if (unidadesVentaLibreAnyoAnterior == 0)
                 {
-                    textHoy = "-";
+                    textMes = "-";
                 }
                 else if (unidadesVentaLibre > unidadesVentaLibreAnyoAnterior)
                 {
                     mPorcentaje = (Convert.ToDouble(Math.Abs(unidadesVentaLibre - unidadesVentaLibreAnyoAnterior)) / Convert.ToDouble(Math.Abs(unidadesVentaLibreAnyoAnterior))) * 100.0;
                     mPorcentaje = Utils.Instance.checkPorcentaje(mPorcentaje);
-                    textHoy = string.Format("<iconUp> {0}%", ("+" + mPorcentaje.ToString("F")).PadLeft(((6 - mPorcentaje.ToString("F").Length) * 2) + mPorcentaje.ToString("F").Length));
+                    textMes = string.Format("<iconUp> {0}%", ("+" + mPorcentaje.ToString("F")).PadLeft(((6 - mPorcentaje.ToString("F").Length) * 2) + mPorcentaje.ToString("F").Length));
                 }
                 else
                 {
                     mPorcentaje = (Convert.ToDouble(Math.Abs(unidadesVentaLibre - unidadesVentaLibreAnyoAnterior)) / Convert.ToDouble(Math.Abs(unidadesVentaLibreAnyoAnterior))) * 100.0;
                     mPorcentaje = Utils.Instance.checkPorcentaje(mPorcentaje);
-                    textHoy = string.Format("<iconDown> {0}%", ("-" + mPorcentaje.ToString("F")).PadLeft(1 + ((6 - mPorcentaje.ToString("F").Length) * 2) + mPorcentaje.ToString("F").Length));
+                    textMes = string.Format("<iconDown> {0}%", ("-" + mPorcentaje.ToString("F")).PadLeft(1 + ((6 - mPorcentaje.ToString("F").Length) * 2) + mPorcentaje.ToString("F").Length));
                 }
 
                 if (unidadesVentaLibreAnualAnyoAnterior == 0)
                 {
-                    textHoyMyMonth = "-";
-                    textHoyMyMonth = textHoyMyMonth.PadRight(28);
+                    textAnual = "-";
+                    textAnual = textAnual.PadRight(28);
                 }
                 else if (unidadesVentaLibreAnual > unidadesVentaLibreAnualAnyoAnterior)
                 {
                     mPorcentaje = (Convert.ToDouble(Math.Abs(unidadesVentaLibreAnual - unidadesVentaLibreAnualAnyoAnterior)) / Convert.ToDouble(Math.Abs(unidadesVentaLibreAnualAnyoAnterior))) * 100.0;
                     mPorcentaje = Utils.Instance.checkPorcentaje(mPorcentaje);
-                    textHoyMyMonth = string.Format("<iconUp> {0}%", ("+" + mPorcentaje.ToString("F")).PadLeft(((6 - mPorcentaje.ToString("F").Length) * 2) + mPorcentaje.ToString("F").Length));
+                    textAnual = string.Format("<iconUp> {0}%", ("+" + mPorcentaje.ToString("F")).PadLeft(((6 - mPorcentaje.ToString("F").Length) * 2) + mPorcentaje.ToString("F").Length));
                 }
                 else
                 {
                     mPorcentaje = (Convert.ToDouble(Math.Abs(unidadesVentaLibreAnual - unidadesVentaLibreAnualAnyoAnterior)) / Convert.ToDouble(Math.Abs(unidadesVentaLibreAnualAnyoAnterior))) * 100.0;
                     mPorcentaje = Utils.Instance.checkPorcentaje(mPorcentaje);
-                    textHoyMyMonth = string.Format("<iconDown> {0}%", ("-" + mPorcentaje.ToString("F")).PadLeft(1 + ((6 - mPorcentaje.ToString("F").Length) * 2) + mPorcentaje.ToString("F").Length));
+                    textAnual = string.Format("<iconDown> {0}%", ("-" + mPorcentaje.ToString("F")).PadLeft(1 + ((6 - mPorcentaje.ToString("F").Length) * 2) + mPorcentaje.ToString("F").Length));
                 }
 
-                msgWork += "Nº de venta libre:\n" + textHoyMyMonth + "    /  " + textHoy + "\n";
+                msgWork += "Nº de venta libre:\n" + textAnual + "    /  " + textMes + "\n";
 
                 // Over-the-counter sales per ticket are compared relatively against last year's
                 // ticketMedioVentaLibreAnyoAnterior, which stays zero when last year's month had no
                 // data.
                 if (ticketMedioVentaLibreAnyoAnterior == 0)
                 {
-                    textHoy = "-";
+                    textMes = "-";
                 }
                 else if (ticketMedioVentaLibre > ticketMedioVentaLibreAnyoAnterior)
                 {
                     mPorcentaje = (Math.Abs(ticketMedioVentaLibre - ticketMedioVentaLibreAnyoAnterior) / Math.Abs(ticketMedioVentaLibreAnyoAnterior)) * 100.0;
                     mPorcentaje = Utils.Instance.checkPorcentaje(mPorcentaje);
-                    textHoy = string.Format("<iconUp> {0}%", ("+" + mPorcentaje.ToString("F")).PadLeft(((6 - mPorcentaje.ToString("F").Length) * 2) + mPorcentaje.ToString("F").Length));
+                    textMes = string.Format("<iconUp> {0}%", ("+" + mPorcentaje.ToString("F")).PadLeft(((6 - mPorcentaje.ToString("F").Length) * 2) + mPorcentaje.ToString("F").Length));
                 }
                 else
                 {
                     mPorcentaje = (Math.Abs(ticketMedioVentaLibre - ticketMedioVentaLibreAnyoAnterior) / Math.Abs(ticketMedioVentaLibreAnyoAnterior)) * 100.0;
                     mPorcentaje = Utils.Instance.checkPorcentaje(mPorcentaje);
-                    textHoy = string.Format("<iconDown> {0}%", ("-" + mPorcentaje.ToString("F")).PadLeft(1 + ((6 - mPorcentaje.ToString("F").Length) * 2) + mPorcentaje.ToString("F").Length));
+                    textMes = string.Format("<iconDown> {0}%", ("-" + mPorcentaje.ToString("F")).PadLeft(1 + ((6 - mPorcentaje.ToString("F").Length) * 2) + mPorcentaje.ToString("F").Length));
                 }
 
                 if (ticketMedioVentaLibreAnualAnyoAnterior == 0)
                 {
-                    textHoyMyMonth = "-";
-                    textHoyMyMonth = textHoyMyMonth.PadRight(28);
+                    textAnual = "-";
+                    textAnual = textAnual.PadRight(28);
                 }
                 else if (ticketMedioVentaLibreAnual > ticketMedioVentaLibreAnualAnyoAnterior)
                 {
                     mPorcentaje = (Math.Abs(ticketMedioVentaLibreAnual - ticketMedioVentaLibreAnualAnyoAnterior) / Math.Abs(ticketMedioVentaLibreAnualAnyoAnterior)) * 100.0;
                     mPorcentaje = Utils.Instance.checkPorcentaje(mPorcentaje);
-                    textHoyMyMonth = string.Format("<iconUp> {0}%", ("+" + mPorcentaje.ToString("F")).PadLeft(((6 - mPorcentaje.ToString("F").Length) * 2) + mPorcentaje.ToString("F").Length));
+                    textAnual = string.Format("<iconUp> {0}%", ("+" + mPorcentaje.ToString("F")).PadLeft(((6 - mPorcentaje.ToString("F").Length) * 2) + mPorcentaje.ToString("F").Length));
                 }
                 else
                 {
                     mPorcentaje = (Math.Abs(ticketMedioVentaLibreAnual - ticketMedioVentaLibreAnualAnyoAnterior) / Math.Abs(ticketMedioVentaLibreAnualAnyoAnterior)) * 100.0;
                     mPorcentaje = Utils.Instance.checkPorcentaje(mPorcentaje);
-                    textHoyMyMonth = string.Format("<iconDown> {0}%", ("-" + mPorcentaje.ToString("F")).PadLeft(1 + ((6 - mPorcentaje.ToString("F").Length) * 2) + mPorcentaje.ToString("F").Length));
+                    textAnual = string.Format("<iconDown> {0}%", ("-" + mPorcentaje.ToString("F")).PadLeft(1 + ((6 - mPorcentaje.ToString("F").Length) * 2) + mPorcentaje.ToString("F").Length));
                 }
 
-                msgWork += "Venta libre por ticket:\n" + textHoyMyMonth + "    /  " + textHoy + "\n";
+                msgWork += "Venta libre por ticket:\n" + textAnual + "    /  " + textMes + "\n";
 
                 if (margenMedioVentaLibreAnyoAnterior == 0)
                 {
-                    textHoy = "-";
+                    textMes = "-";
                 }
                 else if (margenMedioVentaLibre > margenMedioVentaLibreAnyoAnterior)
                 {
@@ -1170,34 +1170,34 @@ namespace Victoria
                     // margin above.
                     mPorcentaje = (Math.Abs(margenMedioVentaLibre - margenMedioVentaLibreAnyoAnterior));
                     mPorcentaje = Utils.Instance.checkPorcentaje(mPorcentaje);
-                    textHoy = string.Format("<iconUp> {0}%", ("+" + mPorcentaje.ToString("F")).PadLeft(((6 - mPorcentaje.ToString("F").Length) * 2) + mPorcentaje.ToString("F").Length));
+                    textMes = string.Format("<iconUp> {0}%", ("+" + mPorcentaje.ToString("F")).PadLeft(((6 - mPorcentaje.ToString("F").Length) * 2) + mPorcentaje.ToString("F").Length));
                 }
                 else
                 {
                     mPorcentaje = (Math.Abs(margenMedioVentaLibre - margenMedioVentaLibreAnyoAnterior));
                     mPorcentaje = Utils.Instance.checkPorcentaje(mPorcentaje);
-                    textHoy = string.Format("<iconDown> {0}%", ("-" + mPorcentaje.ToString("F")).PadLeft(1 + ((6 - mPorcentaje.ToString("F").Length) * 2) + mPorcentaje.ToString("F").Length));
+                    textMes = string.Format("<iconDown> {0}%", ("-" + mPorcentaje.ToString("F")).PadLeft(1 + ((6 - mPorcentaje.ToString("F").Length) * 2) + mPorcentaje.ToString("F").Length));
                 }
 
                 if (margenMedioVentaLibreAnualAnyoAnterior == 0)
                 {
-                    textHoyMyMonth = "-";
-                    textHoyMyMonth = textHoyMyMonth.PadRight(28);
+                    textAnual = "-";
+                    textAnual = textAnual.PadRight(28);
                 }
                 else if (margenMedioVentaLibreAnual > margenMedioVentaLibreAnualAnyoAnterior)
                 {
                     mPorcentaje = (Math.Abs(margenMedioVentaLibreAnual - margenMedioVentaLibreAnualAnyoAnterior));
                     mPorcentaje = Utils.Instance.checkPorcentaje(mPorcentaje);
-                    textHoyMyMonth = string.Format("<iconUp> {0}%", ("+" + mPorcentaje.ToString("F")).PadLeft(((6 - mPorcentaje.ToString("F").Length) * 2) + mPorcentaje.ToString("F").Length));
+                    textAnual = string.Format("<iconUp> {0}%", ("+" + mPorcentaje.ToString("F")).PadLeft(((6 - mPorcentaje.ToString("F").Length) * 2) + mPorcentaje.ToString("F").Length));
                 }
                 else
                 {
                     mPorcentaje = (Math.Abs(margenMedioVentaLibreAnual - margenMedioVentaLibreAnualAnyoAnterior));
                     mPorcentaje = Utils.Instance.checkPorcentaje(mPorcentaje);
-                    textHoyMyMonth = string.Format("<iconDown> {0}%", ("-" + mPorcentaje.ToString("F")).PadLeft(1 + ((6 - mPorcentaje.ToString("F").Length) * 2) + mPorcentaje.ToString("F").Length));
+                    textAnual = string.Format("<iconDown> {0}%", ("-" + mPorcentaje.ToString("F")).PadLeft(1 + ((6 - mPorcentaje.ToString("F").Length) * 2) + mPorcentaje.ToString("F").Length));
                 }
 
-                msgWork += "Margen venta libre:\n" + textHoyMyMonth + "    /  " + textHoy + "\n";
+                msgWork += "Margen venta libre:\n" + textAnual + "    /  " + textMes + "\n";
 
 
 
@@ -1207,7 +1207,7 @@ namespace Victoria
                 // case is "no data" too.
                 if (totalOperacionesAnyoAnterior == 0 || (Convert.ToDouble(totalLineasAnyoAnterior) / Convert.ToDouble(totalOperacionesAnyoAnterior)) == 0.0)
                 {
-                    textHoy = "-";
+                    textMes = "-";
                 }
                 else if ((Convert.ToDouble(totalLineas) / Convert.ToDouble(totalOperaciones)) > (Convert.ToDouble(totalLineasAnyoAnterior) / Convert.ToDouble(totalOperacionesAnyoAnterior)))
                 {
@@ -1215,36 +1215,36 @@ namespace Victoria
                     // without a % sign. For example, 3.20 against 3.00 prints "+0.20".
                     mPorcentaje = Math.Abs((Convert.ToDouble(totalLineas) / Convert.ToDouble(totalOperaciones)) - (Convert.ToDouble(totalLineasAnyoAnterior) / Convert.ToDouble(totalOperacionesAnyoAnterior)));
                     mPorcentaje = Utils.Instance.checkPorcentaje(mPorcentaje);
-                    textHoy = string.Format("<iconUp> {0}", ("+" + mPorcentaje.ToString("F")).PadLeft(((6 - mPorcentaje.ToString("F").Length) * 2) + mPorcentaje.ToString("F").Length));
+                    textMes = string.Format("<iconUp> {0}", ("+" + mPorcentaje.ToString("F")).PadLeft(((6 - mPorcentaje.ToString("F").Length) * 2) + mPorcentaje.ToString("F").Length));
                 }
                 else
                 {
                     mPorcentaje = Math.Abs((Convert.ToDouble(totalLineas) / Convert.ToDouble(totalOperaciones)) - (Convert.ToDouble(totalLineasAnyoAnterior) / Convert.ToDouble(totalOperacionesAnyoAnterior)));
                     mPorcentaje = Utils.Instance.checkPorcentaje(mPorcentaje);
-                    textHoy = string.Format("<iconDown> {0}", ("-" + mPorcentaje.ToString("F")).PadLeft(1 + ((6 - mPorcentaje.ToString("F").Length) * 2) + mPorcentaje.ToString("F").Length));
+                    textMes = string.Format("<iconDown> {0}", ("-" + mPorcentaje.ToString("F")).PadLeft(1 + ((6 - mPorcentaje.ToString("F").Length) * 2) + mPorcentaje.ToString("F").Length));
                 }
 
                 if (totalOperacionesAnualAnyoAnterior == 0 || (Convert.ToDouble(totalLineasAnualAnyoAnterior) / Convert.ToDouble(totalOperacionesAnualAnyoAnterior)) == 0.0)
                 {
-                    textHoyMyMonth = "-";
-                    textHoyMyMonth = textHoyMyMonth.PadRight(28);
+                    textAnual = "-";
+                    textAnual = textAnual.PadRight(28);
                 }
                 else if ((Convert.ToDouble(totalLineasAnual) / Convert.ToDouble(totalOperacionesAnual)) > (Convert.ToDouble(totalLineasAnualAnyoAnterior) / Convert.ToDouble(totalOperacionesAnualAnyoAnterior)))
                 {
                     mPorcentaje = Math.Abs((Convert.ToDouble(totalLineasAnual) / Convert.ToDouble(totalOperacionesAnual)) - (Convert.ToDouble(totalLineasAnualAnyoAnterior) / Convert.ToDouble(totalOperacionesAnualAnyoAnterior)));
                     mPorcentaje = Utils.Instance.checkPorcentaje(mPorcentaje);
-                    textHoyMyMonth = string.Format("<iconUp> {0}", ("+" + mPorcentaje.ToString("F")).PadLeft(((6 - mPorcentaje.ToString("F").Length) * 2) + mPorcentaje.ToString("F").Length));
+                    textAnual = string.Format("<iconUp> {0}", ("+" + mPorcentaje.ToString("F")).PadLeft(((6 - mPorcentaje.ToString("F").Length) * 2) + mPorcentaje.ToString("F").Length));
                 }
                 else
                 {
                     mPorcentaje = Math.Abs((Convert.ToDouble(totalLineasAnual) / Convert.ToDouble(totalOperacionesAnual)) - (Convert.ToDouble(totalLineasAnualAnyoAnterior) / Convert.ToDouble(totalOperacionesAnualAnyoAnterior)));
                     mPorcentaje = Utils.Instance.checkPorcentaje(mPorcentaje);
-                    textHoyMyMonth = string.Format("<iconDown> {0}", ("-" + mPorcentaje.ToString("F")).PadLeft(1 + ((6 - mPorcentaje.ToString("F").Length) * 2) + mPorcentaje.ToString("F").Length));
+                    textAnual = string.Format("<iconDown> {0}", ("-" + mPorcentaje.ToString("F")).PadLeft(1 + ((6 - mPorcentaje.ToString("F").Length) * 2) + mPorcentaje.ToString("F").Length));
                 }
 
                 // The wider separator on this last line keeps it aligned with the lines above,
                 // because these values have no % sign.
-                msgWork += "Nº de líneas / operación:\n" + textHoyMyMonth + "       /  " + textHoy;
+                msgWork += "Nº de líneas / operación:\n" + textAnual + "       /  " + textMes;
 
                 msgWork += "</datosComparativa>\n";
 
