@@ -301,7 +301,7 @@ namespace Victoria {
                         Convert.ToSingle((double) empleado.totalOperacionesConVentaLibreMes /
                                          empleado.totalOperacionesMes) * 100;
                     empleado.ticketMedioMes =
-                        Convert.ToSingle(empleado.totalEurosMes / empleado.totalOperacionesMes);
+                        empleado.totalEurosMes / empleado.totalOperacionesMes;
                     empleado.ticketMedioVentaLibreMes =
                         Convert.ToSingle((double) empleado.totalEurosVentaLibreMes / empleado.totalOperacionesMes);
 
@@ -358,8 +358,8 @@ namespace Victoria {
                     empleado.ventaLibrePorTicketAnyoAnterior =
                         Convert.ToSingle((double) empleado.totalOperacionesConVentaLibreAnyoAnterior /
                                          empleado.totalOperacionesAnyoAnterior) * 100;
-                    empleado.ticketMedioAnyoAnterior = Convert.ToSingle(empleado.totalEurosAnyoAnterior /
-                                                                        empleado.totalOperacionesAnyoAnterior);
+                    empleado.ticketMedioAnyoAnterior = empleado.totalEurosAnyoAnterior /
+                                                       empleado.totalOperacionesAnyoAnterior;
                     empleado.ticketMedioVentaLibreAnyoAnterior =
                         Convert.ToSingle((double) empleado.totalEurosVentaLibreAnyoAnterior /
                                          empleado.totalOperacionesAnyoAnterior);
@@ -415,7 +415,7 @@ namespace Victoria {
                         Convert.ToSingle((double) empleado.totalOperacionesConVentaLibreAnual /
                                          empleado.totalOperacionesAnual) * 100;
                     empleado.ticketMedioAnual =
-                        Convert.ToSingle(empleado.totalEurosAnual / empleado.totalOperacionesAnual);
+                        empleado.totalEurosAnual / empleado.totalOperacionesAnual;
                     empleado.ticketMedioVentaLibreAnual =
                         Convert.ToSingle((double) empleado.totalEurosVentaLibreAnual / empleado.totalOperacionesAnual);
                 }
@@ -473,9 +473,9 @@ namespace Victoria {
                     empleado.ventaLibrePorTicketAnualAnyoAnterior =
                         Convert.ToSingle((double) empleado.totalOperacionesConVentaLibreAnualAnyoAnterior /
                                          empleado.totalOperacionesAnualAnyoAnterior) * 100;
-                    empleado.ticketMedioAnualAnyoAnterior = Convert.ToSingle(
+                    empleado.ticketMedioAnualAnyoAnterior =
                         empleado.totalEurosAnualAnyoAnterior /
-                        empleado.totalOperacionesAnualAnyoAnterior);
+                        empleado.totalOperacionesAnualAnyoAnterior;
                     empleado.ticketMedioVentaLibreAnualAnyoAnterior =
                         Convert.ToSingle((double) empleado.totalEurosVentaLibreAnualAnyoAnterior /
                                          empleado.totalOperacionesAnualAnyoAnterior);

@@ -517,16 +517,16 @@ namespace Victoria
                 // zero. Otherwise the section shows just its header and the per-employee block.
                 if (empleados.Sum(item => item.totalEuros) > 0)
                 {
-                    totalEurosReceta = Convert.ToSingle(empleados.Sum(item => item.totalEurosReceta));
-                    totalEurosVentaLibre = Convert.ToSingle(empleados.Sum(item => item.totalEurosVentaLibre));
-                    totalOperaciones = Convert.ToInt32(empleados.Sum(item => item.totalOperaciones));
-                    totalDescuentos = Convert.ToSingle(empleados.Sum(item => item.totalDescuentos));
+                    totalEurosReceta = empleados.Sum(item => item.totalEurosReceta);
+                    totalEurosVentaLibre = empleados.Sum(item => item.totalEurosVentaLibre);
+                    totalOperaciones = empleados.Sum(item => item.totalOperaciones);
+                    totalDescuentos = empleados.Sum(item => item.totalDescuentos);
                     // Total sales are prescription plus over-the-counter euros. The discounts in
                     // totalDescuentos are reported separately and are not subtracted here.
                     totalEuros = totalEurosReceta + totalEurosVentaLibre;
-                    unidadesReceta = Convert.ToInt32(empleados.Sum(item => item.unidadesReceta));
-                    unidadesVentaLibre = Convert.ToInt32(empleados.Sum(item => item.unidadesVentaLibre));
-                    totalLineas = Convert.ToInt32(empleados.Sum(item => item.totalLineas));
+                    unidadesReceta = empleados.Sum(item => item.unidadesReceta);
+                    unidadesVentaLibre = empleados.Sum(item => item.unidadesVentaLibre);
+                    totalLineas = empleados.Sum(item => item.totalLineas);
                     totalUnidades = unidadesReceta + unidadesVentaLibre;
                     // Average margins come from infoFacturacion, not from the employees, so they
                     // are not weighted by employee sales in this method.
@@ -620,13 +620,13 @@ namespace Victoria
                 // current-month figures. If the month has no sales, they keep today's values.
                 if (empleados.Sum(item => item.totalEurosMes) > 0)
                 {
-                    totalEuros = Convert.ToSingle(empleados.Sum(item => item.totalEurosMes));
-                    unidadesReceta = Convert.ToInt32(empleados.Sum(item => item.unidadesRecetaMes));
-                    unidadesVentaLibre = Convert.ToInt32(empleados.Sum(item => item.unidadesVentaLibreMes));
+                    totalEuros = empleados.Sum(item => item.totalEurosMes);
+                    unidadesReceta = empleados.Sum(item => item.unidadesRecetaMes);
+                    unidadesVentaLibre = empleados.Sum(item => item.unidadesVentaLibreMes);
                     totalUnidades = unidadesReceta + unidadesVentaLibre;
-                    totalOperaciones = Convert.ToInt32(empleados.Sum(item => item.totalOperacionesMes));
-                    totalLineas = Convert.ToInt32(empleados.Sum(item => item.totalLineasMes));
-                    totalDescuentos = Convert.ToSingle(empleados.Sum(item => item.totalDescuentosMes));
+                    totalOperaciones = empleados.Sum(item => item.totalOperacionesMes);
+                    totalLineas = empleados.Sum(item => item.totalLineasMes);
+                    totalDescuentos = empleados.Sum(item => item.totalDescuentosMes);
                     margenMedio = infoFacturacion.margenMedioMes;
                     margenMedioVentaLibre = infoFacturacion.margenMedioVentaLibreMes;
                     // Over-the-counter euros per operation for the month. For example, 3,000 €
@@ -715,15 +715,15 @@ namespace Victoria
                 // prints "-".
                 if (empleados.Sum(item => item.totalEurosAnyoAnterior) > 0)
                 {
-                    totalEurosAnyoAnterior = Convert.ToSingle(empleados.Sum(item => item.totalEurosAnyoAnterior));
-                    unidadesRecetaAnyoAnterior = Convert.ToInt32(empleados.Sum(item => item.unidadesRecetaAnyoAnterior));
-                    unidadesVentaLibreAnyoAnterior = Convert.ToInt32(empleados.Sum(item => item.unidadesVentaLibreAnyoAnterior));
+                    totalEurosAnyoAnterior = empleados.Sum(item => item.totalEurosAnyoAnterior);
+                    unidadesRecetaAnyoAnterior = empleados.Sum(item => item.unidadesRecetaAnyoAnterior);
+                    unidadesVentaLibreAnyoAnterior = empleados.Sum(item => item.unidadesVentaLibreAnyoAnterior);
                     totalUnidadesAnyoAnterior = unidadesRecetaAnyoAnterior + unidadesVentaLibreAnyoAnterior;
-                    totalOperacionesAnyoAnterior = Convert.ToInt32(empleados.Sum(item => item.totalOperacionesAnyoAnterior));
-                    totalLineasAnyoAnterior = Convert.ToInt32(empleados.Sum(item => item.totalLineasAnyoAnterior));
+                    totalOperacionesAnyoAnterior = empleados.Sum(item => item.totalOperacionesAnyoAnterior);
+                    totalLineasAnyoAnterior = empleados.Sum(item => item.totalLineasAnyoAnterior);
                     // totalDescuentos is reused again, now for last year's discounts. It is read only
                     // for printing in this block.
-                    totalDescuentos = Convert.ToSingle(empleados.Sum(item => item.totalDescuentosAnyoAnterior));
+                    totalDescuentos = empleados.Sum(item => item.totalDescuentosAnyoAnterior);
                     margenMedioAnyoAnterior = infoFacturacion.margenMedioAnyoAnterior;
                     margenMedioVentaLibreAnyoAnterior = infoFacturacion.margenMedioVentaLibreAnyoAnterior;
                     ticketMedioVentaLibreAnyoAnterior = Convert.ToSingle((Convert.ToDouble(empleados.Sum(item => item.totalEurosVentaLibreAnyoAnterior)) / Convert.ToDouble(empleados.Sum(item => item.totalOperacionesAnyoAnterior))));
@@ -760,13 +760,13 @@ namespace Victoria
                 // the comparison are not touched.
                 if (empleados.Sum(item => item.totalEurosAnual) > 0)
                 {
-                    totalEurosAnual = Convert.ToSingle(empleados.Sum(item => item.totalEurosAnual));
-                    unidadesRecetaAnual = Convert.ToInt32(empleados.Sum(item => item.unidadesRecetaAnual));
-                    unidadesVentaLibreAnual = Convert.ToInt32(empleados.Sum(item => item.unidadesVentaLibreAnual));
+                    totalEurosAnual = empleados.Sum(item => item.totalEurosAnual);
+                    unidadesRecetaAnual = empleados.Sum(item => item.unidadesRecetaAnual);
+                    unidadesVentaLibreAnual = empleados.Sum(item => item.unidadesVentaLibreAnual);
                     totalUnidadesAnual = unidadesRecetaAnual + unidadesVentaLibreAnual;
-                    totalOperacionesAnual = Convert.ToInt32(empleados.Sum(item => item.totalOperacionesAnual));
-                    totalLineasAnual = Convert.ToInt32(empleados.Sum(item => item.totalLineasAnual));
-                    totalDescuentosAnual = Convert.ToSingle(empleados.Sum(item => item.totalDescuentosAnual));
+                    totalOperacionesAnual = empleados.Sum(item => item.totalOperacionesAnual);
+                    totalLineasAnual = empleados.Sum(item => item.totalLineasAnual);
+                    totalDescuentosAnual = empleados.Sum(item => item.totalDescuentosAnual);
                     margenMedioAnual = infoFacturacion.margenMedioAnual;
                     margenMedioVentaLibreAnual = infoFacturacion.margenMedioVentaLibreAnual;
                     ticketMedioVentaLibreAnual = Convert.ToSingle((Convert.ToDouble(empleados.Sum(item => item.totalEurosVentaLibreAnual)) / Convert.ToDouble(empleados.Sum(item => item.totalOperacionesAnual))));
@@ -798,13 +798,13 @@ namespace Victoria
                 // yearly side of each comparison prints "-".
                 if (empleados.Sum(item => item.totalEurosAnualAnyoAnterior) > 0)
                 {
-                    totalEurosAnualAnyoAnterior= Convert.ToSingle(empleados.Sum(item => item.totalEurosAnualAnyoAnterior));
-                    unidadesRecetaAnualAnyoAnterior = Convert.ToInt32(empleados.Sum(item => item.unidadesRecetaAnualAnyoAnterior));
-                    unidadesVentaLibreAnualAnyoAnterior = Convert.ToInt32(empleados.Sum(item => item.unidadesVentaLibreAnualAnyoAnterior));
+                    totalEurosAnualAnyoAnterior= empleados.Sum(item => item.totalEurosAnualAnyoAnterior);
+                    unidadesRecetaAnualAnyoAnterior = empleados.Sum(item => item.unidadesRecetaAnualAnyoAnterior);
+                    unidadesVentaLibreAnualAnyoAnterior = empleados.Sum(item => item.unidadesVentaLibreAnualAnyoAnterior);
                     totalUnidadesAnualAnyoAnterior = unidadesRecetaAnualAnyoAnterior + unidadesVentaLibreAnualAnyoAnterior;
-                    totalOperacionesAnualAnyoAnterior = Convert.ToInt32(empleados.Sum(item => item.totalOperacionesAnualAnyoAnterior));
-                    totalLineasAnualAnyoAnterior = Convert.ToInt32(empleados.Sum(item => item.totalLineasAnualAnyoAnterior));
-                    totalDescuentosAnualAnyoAnterior = Convert.ToSingle(empleados.Sum(item => item.totalDescuentosAnualAnyoAnterior));
+                    totalOperacionesAnualAnyoAnterior = empleados.Sum(item => item.totalOperacionesAnualAnyoAnterior);
+                    totalLineasAnualAnyoAnterior = empleados.Sum(item => item.totalLineasAnualAnyoAnterior);
+                    totalDescuentosAnualAnyoAnterior = empleados.Sum(item => item.totalDescuentosAnualAnyoAnterior);
                     margenMedioAnualAnyoAnterior = infoFacturacion.margenMedioAnualAnyoAnterior;
                     margenMedioVentaLibreAnualAnyoAnterior = infoFacturacion.margenMedioVentaLibreAnualAnyoAnterior;
                     ticketMedioVentaLibreAnualAnyoAnterior = Convert.ToSingle((Convert.ToDouble(empleados.Sum(item => item.totalEurosVentaLibreAnualAnyoAnterior)) / Convert.ToDouble(empleados.Sum(item => item.totalOperacionesAnualAnyoAnterior))));
