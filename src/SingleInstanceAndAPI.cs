@@ -24,9 +24,7 @@ namespace Victoria
         /// </returns>
         public static bool AlreadyRunning()
         {
-            // Despite its name, this is true when another process with the same name was found,
-            // not when a new instance was created.
-            bool createdNew = false;
+            bool alreadyRunning = false;
 
             try
             {
@@ -40,12 +38,11 @@ namespace Victoria
                         continue;
                     if (process.ProcessName.Equals(currentProcess.ProcessName))
                     {
-                        createdNew = true;
+                        alreadyRunning = true;
                         IntPtr hWnd = process.MainWindowHandle;
-                        // 9 is the restore command for ShowWindow; a minimized window is restored
-                        // before being brought forward.
+                        // A minimized window is restored before being brought forward.
                         if (User32API.IsIconic(hWnd))
-                            User32API.ShowWindow(hWnd, 9);
+                            User32API.ShowWindow(hWnd, User32API.SW_RESTORE);
                         User32API.SetForegroundWindow(hWnd);
                         // Only the first matching process is brought forward.
                         break;
@@ -57,7 +54,7 @@ namespace Victoria
             {
                 // An error has occured
             }
-            return createdNew;
+            return alreadyRunning;
         }
     }
     #endregion
