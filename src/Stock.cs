@@ -51,11 +51,11 @@ namespace Victoria
 			margenMenor10.Clear();
 			stockMenor0.Clear();
 			posiblesFaltas.Clear();
-			string qryMargenNeg = "SELECT a.ART_CODIGO as IdArticu,ART_DESCRIPCION as Descripcion, ART_PVP_EUROS, a.PUC_ES, a.FUC, " +
+			string qry = "SELECT a.ART_CODIGO as IdArticu,ART_DESCRIPCION as Descripcion, ART_PVP_EUROS, a.PUC_ES, a.FUC, " +
 					"SUM(ACTUALES) as stockTotal FROM APPUL.AB_ARTICULOS_FICHA_E a LEFT JOIN APPUL.AC_EXISTENCIAS e " +
 					"ON (a.ART_CODIGO = e.ART_CODIGO) GROUP BY a.ART_CODIGO,ART_DESCRIPCION, ART_PVP_EUROS, a.PUC_ES, a.FUC " +
 					"HAVING SUM(ACTUALES) > 0 AND a.PUC_ES > ART_PVP_EUROS AND SUBSTR(a.FUC,7) > 17";
-			OracleCommand cmd = new OracleCommand(qryMargenNeg, oracleCnn);
+			OracleCommand cmd = new OracleCommand(qry, oracleCnn);
 			OracleDataReader rdr = cmd.ExecuteReader();
 			if (rdr.HasRows)
 			{
@@ -72,11 +72,11 @@ namespace Victoria
 			}
 			rdr.Close();
 
-			qryMargenNeg = "SELECT a.ART_CODIGO as IdArticu,ART_DESCRIPCION as Descripcion, ART_PVP_EUROS, a.PUC_ES, a.FUC, " +
+			qry = "SELECT a.ART_CODIGO as IdArticu,ART_DESCRIPCION as Descripcion, ART_PVP_EUROS, a.PUC_ES, a.FUC, " +
 					"SUM(ACTUALES) as stockTotal FROM APPUL.AB_ARTICULOS_FICHA_E a LEFT JOIN APPUL.AC_EXISTENCIAS e " +
 					"ON (a.ART_CODIGO = e.ART_CODIGO) GROUP BY a.ART_CODIGO,ART_DESCRIPCION, ART_PVP_EUROS, a.PUC_ES, a.FUC " +
 					"HAVING SUM(ACTUALES) > 0 AND ART_PVP_EUROS > a.PUC_ES AND ART_PVP_EUROS - a.PUC_ES < ART_PVP_EUROS * 0.1 AND SUBSTR(a.FUC,7) > 17";
-			cmd = new OracleCommand(qryMargenNeg, oracleCnn);
+			cmd = new OracleCommand(qry, oracleCnn);
 			rdr = cmd.ExecuteReader();
 			if (rdr.HasRows)
 			{
@@ -93,10 +93,10 @@ namespace Victoria
 			}
 			rdr.Close();
 
-			qryMargenNeg = "SELECT a.ART_CODIGO as IdArticu,ART_DESCRIPCION as Descripcion,SUM(ACTUALES) FROM APPUL.AB_ARTICULOS_FICHA_E a LEFT JOIN APPUL.AC_EXISTENCIAS e ON (a.ART_CODIGO = e.ART_CODIGO) " +
+			qry = "SELECT a.ART_CODIGO as IdArticu,ART_DESCRIPCION as Descripcion,SUM(ACTUALES) FROM APPUL.AB_ARTICULOS_FICHA_E a LEFT JOIN APPUL.AC_EXISTENCIAS e ON (a.ART_CODIGO = e.ART_CODIGO) " +
 					"GROUP BY a.ART_CODIGO,ART_DESCRIPCION " +
 					"HAVING SUM(ACTUALES) < 0 AND SUM(ACTUALES) > -50";
-			cmd = new OracleCommand(qryMargenNeg, oracleCnn);
+			cmd = new OracleCommand(qry, oracleCnn);
 			rdr = cmd.ExecuteReader();
 			if (rdr.HasRows)
 			{
@@ -113,9 +113,9 @@ namespace Victoria
 			}
 			rdr.Close();
 
-			qryMargenNeg = "SELECT f.ARTICULO as IdArticu, a.Descripcion FROM APPUL.AH_LIN_FALTAS f LEFT JOIN APPUL.AB_ARTICULOS a ON (a.CODIGO = f.ARTICULO) WHERE " +
+			qry = "SELECT f.ARTICULO as IdArticu, a.Descripcion FROM APPUL.AH_LIN_FALTAS f LEFT JOIN APPUL.AB_ARTICULOS a ON (a.CODIGO = f.ARTICULO) WHERE " +
 				"FECHA = '" + this.dia + "/" + this.mes + "/" + this.anyo.ToString().Substring(2, 2) + "' GROUP BY f.ARTICULO,a.Descripcion";
-			cmd = new OracleCommand(qryMargenNeg, oracleCnn);
+			cmd = new OracleCommand(qry, oracleCnn);
 			rdr = cmd.ExecuteReader();
 			if (rdr.HasRows)
 			{
