@@ -1250,12 +1250,12 @@ namespace Victoria
 
                 // The report is sent only after every section has been built. Any exception before
                 // this point means nothing is sent.
-                Data insert_data = new Data();
+                Data correo = new Data();
 
                 bool ret = false;
 
                 // ult_env records the outcome: 1 after a successful send, -1 after a failed one.
-                if (insert_data.envia_info(msgWork))
+                if (correo.envia_info(msgWork))
                 {
                     ult_env = 1;
                     ret = true;
