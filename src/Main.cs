@@ -9,11 +9,11 @@ namespace Victoria
 {
     public partial class Main
     {
-        private static System.Timers.Timer oTimer;//Timer para gestionar las ordenes empaquetadas.
+        private static System.Timers.Timer oTimer;//Timer para enviar el estudio a las horas evento.
         private static System.Timers.Timer oTimerUpdates;//Timer para comprobar las actualizaciones.
-        private int ult_env;//Almacena la ID del ultimo pedido enviado.
+        private int ult_env;//Estado del envío del estudio en la hora evento: -1 pendiente, 1 hecho.
         private List<Empleado> empleados;//Guarda los datos de los empleados disponibles.
-        private Facturacion infoFacturacion;//Contiene los datos del restaurante del negocio.
+        private Facturacion infoFacturacion;//Contiene los márgenes de facturación de la farmacia.
 
         /// <summary>
         /// Constructor
@@ -22,7 +22,7 @@ namespace Victoria
         {
 
             // A second copy exits with code 1 before any list, timer or window is created, so only
-            // the first copy ever processes orders.
+            // the first copy ever sends reports.
             if (SingleInstance.AlreadyRunning())
                 Environment.Exit(1);
 			
@@ -35,7 +35,7 @@ namespace Victoria
             // only from the update timer.
             UpdateManager.Instance.checkUpdate();
 
-            // -1 marks that no order has been sent yet.
+            // -1 marks that no report has been sent yet.
             ult_env = -1;
             initializeTimer();
             initializeTimerUpdates();
@@ -45,7 +45,7 @@ namespace Victoria
         }
 
         /// <summary>
-        /// Inicializa el timer que se encarga de dar proceso a los pedidos descargados del servidor.
+        /// Inicializa el timer que comprueba las horas evento para enviar el estudio.
         /// </summary>
         private void initializeTimer()
         {
